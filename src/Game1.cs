@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 using System.IO;
 using Asteroids.SkySphere;
 
@@ -205,7 +204,7 @@ namespace Asteroids
             globalHelpers.readyInactiveUnselected = Content.Load<Texture2D>("Textures/Lobby/ready-inactive");
             globalHelpers.readyInactiveSelected = Content.Load<Texture2D>("Textures/Lobby/ready-highlighted-inactive");
             globalHelpers.leaveActiveUnselected = Content.Load<Texture2D>("Textures/Lobby/leave-active");
-            globalHelpers.leaveActiveUnselected = Content.Load<Texture2D>("Textures/Lobby/leave-highlighted-active");
+            globalHelpers.leaveActiveSelected = Content.Load<Texture2D>("Textures/Lobby/leave-highlighted-active");
             globalHelpers.leaveInactiveUnselected = Content.Load<Texture2D>("Textures/Lobby/leave-inactive");
             globalHelpers.leaveInactiveSelected = Content.Load<Texture2D>("Textures/Lobby/leave-highlighted-inactive");
 
@@ -1022,7 +1021,11 @@ namespace Asteroids
                     GamePadState lastGamePadState = GamePad.GetState((PlayerIndex)i);
                     globalHelpers.foundPlayerController = true;
                     globalHelpers.currentPlayerController = (PlayerIndex)i;
-                    globalHelpers.lastGamePadState = lastGamePadState;
+                    // Kept as this frame's states, so they become the last states below and the
+                    // picking press does not also act on the title menu.
+                    globalHelpers.currentGamePadState = lastGamePadState;
+                    globalHelpers.currentKeyboardState = Keyboard.GetState();
+                    break;
                 }
             }
 

@@ -250,11 +250,6 @@ namespace Asteroids
         {
             try
             {
-                // Events are hooked before the search. If no session is found, the method returns
-                // without replacing networkSession, so the handlers are attached to whatever
-                // session object is currently there.
-                HookSessionEvents();
-
                 // Search for sessions.
                 using (AvailableNetworkSessionCollection availableSessions = NetworkSession.Find(NetworkSessionType.PlayerMatch, 1, null))
                 {
@@ -274,6 +269,8 @@ namespace Asteroids
                     {
                         ClientSideJoinSession(gamer);
                     }
+                    // Events are hooked once the joined session exists and its gamers are tagged.
+                    HookSessionEvents();
                     Game1.globalHelpers.UpdateStateRequested = true;
                     // Both flags are set so that this client asks for state and also accepts the
                     // current match state from the host.
@@ -483,7 +480,7 @@ namespace Asteroids
                 !Game1.globalHelpers.lastGamePadState.IsButtonDown(Buttons.Y))))
             {
                 // The host flips its own team directly. A client cannot change its own team this
-                // way and must send a CHANGE_TEAM packet to the host instead.
+                // way and must send a PlayerChangeTeams packet to the host instead.
                 if (Game1.globalHelpers.networkSession.IsHost)
                 {
                     Player currentPlayer = Game1.globalHelpers.networkSession.Host.Tag as Player;
@@ -494,7 +491,7 @@ namespace Asteroids
                 }
                 else
                 {
-                    Game1.globalHelpers.packetWriter.Write((byte)PacketNetworkPacketType.CHANGE_TEAM);
+                    Game1.globalHelpers.packetWriter.Write((byte)Game1.PacketType.PlayerChangeTeams);
                     Game1.globalHelpers.networkSession.LocalGamers[0].SendData(Game1.globalHelpers.packetWriter,
                         SendDataOptions.Reliable, Game1.globalHelpers.networkSession.Host);
                 }

@@ -4,11 +4,8 @@ namespace Asteroids
     {
         public static void Main(string[] args)
         {
-            // Disposing the game on exit releases its graphics and content.
-            using (Game1 game = new Game1())
-            {
-                game.Run();
-            }
+            // Game1.Run disposes the game on exit and shows ExceptionGame on a crash.
+            Game1.Run<Game1>();
         }
 
     }

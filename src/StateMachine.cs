@@ -15,7 +15,7 @@ namespace Asteroids
         internal readonly Action OnExit;
         internal readonly List<Transition<T>> Transitions = new List<Transition<T>>();
 
-        public State(string name, T tag, Action onEnter, Action onExit)
+        public State(string name, T tag, Action onEnter = null, Action onExit = null)
         {
             OnEnter = onEnter;
             OnExit = onExit;

@@ -62,7 +62,7 @@ namespace Particle3DSample
                 // The first nine quads use size 5, the remaining eight size 4, stored as Z of the
                 // corner.
                 if (i > 8) size = 4;
-                Color rndColor = new Color(255, (byte)(gray * 255), (byte)(gray * 255), 0);
+                Color rndColor = new Color((byte)255, (byte)(gray * 255), (byte)(gray * 255), (byte)0);
                 // Gray shrinks by 2% per quad, so the red-channel Random value dims along the
                 // block (0.25, 0.245, ...).
                 gray *= 0.98f;
