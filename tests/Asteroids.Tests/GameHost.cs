@@ -91,14 +91,15 @@ namespace Asteroids.Tests
             });
         }
 
-        /// <summary>Holds the keys down for one frame, then releases them for one frame.</summary>
-        public void Press(params Keys[] pressed)
+        /// <summary>Holds the key down for some frames, then releases it for one frame.</summary>
+        public void Press(Keys key, int frames = 1)
         {
             Run(() =>
             {
                 keys.Clear();
-                keys.AddRange(pressed);
-                Frame();
+                keys.Add(key);
+                for (int i = 0; i < frames; i++)
+                    Frame();
                 keys.Clear();
                 Frame();
             });

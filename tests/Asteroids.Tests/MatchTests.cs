@@ -186,5 +186,89 @@ namespace Asteroids.Tests
                 Assert.Equal(0, tracers.GetDrawingParticleCount());
             });
         }
+        [Fact]
+        public void PlayerFiresTargetsSelfDestructsAndRespawns()
+        {
+            host.StartMatch();
+            Player me = Helpers.currentPlayer;
+
+            host.Press(Keys.Space, 30);
+            Assert.Contains(Bullet.bulletList, b => b.isActive && b.playerID == me.playerId);
+
+            host.Press(Keys.C);
+            Assert.NotNull(me.ship.TargetShip);
+            Assert.NotEqual(me.team, me.ship.TargetShip.player.team);
+
+            host.Press(Keys.P);
+            Assert.False(me.ship.isActive);
+            host.Press(Keys.RightShift);
+            Assert.True(me.ship.isActive);
+            Assert.Equal(30f, me.ship.hitpoints);
+        }
+
+        [Fact]
+        public void HelpOverlayTogglesInvertYAndReturnsToStart()
+        {
+            host.StartMatch();
+            bool invertY = Helpers.invertY;
+
+            host.Press(Keys.Escape);
+            Assert.True(HelpMenu.Active);
+            Assert.True(Guide.IsTrialMode);
+            host.Press(Keys.Up);
+            Assert.True(HelpMenu.Active);
+            Assert.NotEqual(invertY, Helpers.invertY);
+
+            host.Press(Keys.Y);
+            Assert.False(HelpMenu.Active);
+            Assert.Null(Helpers.networkSession);
+            Assert.False(Helpers.foundPlayerController);
+            Helpers.invertY = invertY;
+        }
+
+        [Fact]
+        public void ScoreboardOpensWithBackspaceAndAnyKeyClosesIt()
+        {
+            host.StartMatch();
+
+            host.Press(Keys.Back);
+            Assert.True(ScoreMenu.Active);
+            Assert.True(ScoreMenu.InGame);
+            host.Press(Keys.Space);
+            Assert.False(ScoreMenu.Active);
+            Assert.Equal(NetworkSessionState.Playing, Helpers.networkSession.SessionState);
+        }
+
+        [Fact]
+        public void MatchEndsOnMaxKillsTimeLimitOrATeamOutOfSpawns()
+        {
+            Action[] endings =
+            {
+                () => { Helpers.gameManager.maxKills = 5; Helpers.aiPlayers[0].kills = 5; },
+                () => { Helpers.gameManager.maxGameTimeSetting = 1; Helpers.gameManager.gameStarted = DateTime.Now.AddMinutes(-11); },
+                () =>
+                {
+                    Helpers.gameManager.numSpawns = 0;
+                    foreach (Player p in Helpers.aiPlayers.Where(p => p.team == Team.Hunters))
+                        p.deaths = 1;
+                },
+            };
+            foreach (Action ending in endings)
+            {
+                host.StartMatch();
+                host.Frames(2);
+                Assert.False(Helpers.gameManager.gameOver);
+
+                host.Run(ending);
+                host.Frames(2);
+                Assert.True(Helpers.gameManager.gameOver);
+                Assert.True(ScoreMenu.Active);
+                Assert.False(ScoreMenu.InGame);
+
+                host.Press(Keys.Space);
+                Assert.False(ScoreMenu.Active);
+                Assert.Null(Helpers.networkSession);
+            }
+        }
     }
 }
