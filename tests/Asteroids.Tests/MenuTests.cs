@@ -1,6 +1,10 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Net;
 using Xunit;
 
@@ -116,6 +120,32 @@ namespace Asteroids.Tests
             Assert.Equal((int)TEAM.TEAM_BLUE, player.team);
             host.Press(Keys.X);
             Assert.Equal((int)TEAM.TEAM_ORANGE, player.team);
+        }
+        [Fact]
+        public void LobbyFadesFromTheTitleStaticToTheLobbySong()
+        {
+            host.ToTitle();
+            host.Frames(1);
+            Song staticSong = SongField("staticSong");
+            host.Run(() => WaitForSong(staticSong));
+
+            host.Press(Keys.A);
+            Song lobbySong = SongField("lobbySong");
+            host.Run(() => WaitForSong(lobbySong));
+            Assert.Equal(MediaState.Playing, MediaPlayer.State);
+        }
+
+        Song SongField(string name)
+        {
+            return (Song)typeof(Game1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.Game);
+        }
+
+        void WaitForSong(Song song)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (MediaPlayer.Queue.ActiveSong != song && watch.Elapsed < TimeSpan.FromSeconds(20))
+                host.Game.RunOneFrame();
+            Assert.Same(song, MediaPlayer.Queue.ActiveSong);
         }
     }
 }
