@@ -543,6 +543,8 @@ namespace Microsoft.Xna.Framework.Net
         /// <summary>Delivers what other machines sent and raises GamerJoined and SessionEnded.</summary>
         public void Update()
         {
+            // A change of session state ends this update's deliveries: what the host sent after
+            // starting the game is read once the game has seen the new state.
             Message message;
             while (!IsDisposed && incoming.TryDequeue(out message))
             {
@@ -550,6 +552,8 @@ namespace Microsoft.Xna.Framework.Net
                     HostReceive(message);
                 else
                     ClientReceive(message);
+                if (message.Kind == Connection.State)
+                    break;
             }
 
             NetworkGamer[] joined = joinedSinceUpdate.ToArray();
