@@ -426,6 +426,8 @@ namespace Asteroids
                 Game1.globalHelpers.networkSession.Dispose();
             }
             Game1.globalHelpers.networkSession = null;
+            // The old player's ship has lost its sounds, so it must not be drawn in a later match.
+            Game1.globalHelpers.currentPlayer = null;
             Game1.globalHelpers.THEGAME.gameStarting = true;
             SetDefaultGameSettings();
         }

@@ -104,6 +104,22 @@ namespace Asteroids.Tests
                 Assert.Equal(4, mine.kills);
                 Assert.Equal(2, mine.deaths);
 
+                // The match starts on the game before the host's first match packets are read.
+                host.Run(() => hostSession.StartGame());
+                writer.Write((byte)Game1.PacketType.Player);
+                writer.Write((int)hostGamer.Id);
+                writer.Write(new Microsoft.Xna.Framework.Vector3(10, 20, 30));
+                writer.Write(Microsoft.Xna.Framework.Quaternion.Identity);
+                writer.Write(50.0);
+                writer.Write(true);
+                hostGamer.SendData(writer, SendDataOptions.InOrder);
+                Exchange(hostSession);
+                host.Frames(2);
+                Assert.Equal(NetworkSessionState.Playing, session.SessionState);
+                Assert.Same(mine, Helpers.currentPlayer);
+                Ship hostShip = ((Player)session.Host.Tag).ship;
+                Assert.InRange(Microsoft.Xna.Framework.Vector3.Distance(new Microsoft.Xna.Framework.Vector3(10, 20, 30), hostShip.ServerPosition), 0, 10);
+
                 // The host ending its session returns the game to the title menu.
                 host.Run(() => hostSession.Dispose());
                 System.Threading.Thread.Sleep(100);

@@ -223,6 +223,7 @@ namespace Asteroids.Tests
             Assert.False(HelpMenu.Active);
             Assert.Null(Helpers.networkSession);
             Assert.False(Helpers.foundPlayerController);
+            Assert.Null(Helpers.currentPlayer);
             Helpers.invertY = invertY;
         }
 
