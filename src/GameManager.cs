@@ -840,10 +840,11 @@ namespace Asteroids
             if (!initialized)
                 return;
             // The lobby is drawn at 1920×1080 into a render target, which is then stretched over
-            // the viewport so the fixed pixel positions work at any resolution. A new SpriteBatch
-            // and a new render target are created on every call.
-            spriteBatch = new SpriteBatch(graphicsDevice);
-            RenderTarget2D renderTarget = new RenderTarget2D(graphicsDevice, 1920, 1080);
+            // the viewport so the fixed pixel positions work at any resolution. The render target
+            // is made once and reused on every call.
+            if (lobbyRenderTarget == null)
+                lobbyRenderTarget = new RenderTarget2D(graphicsDevice, 1920, 1080);
+            RenderTarget2D renderTarget = lobbyRenderTarget;
             graphicsDevice.SetRenderTarget(renderTarget);
             graphicsDevice.Clear(Color.CornflowerBlue);
 
