@@ -1,10 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Asteroids.Tests
 {
+    // In the game's collection so that the two games do not start and draw at the same time.
+    [Collection("Game")]
     public class CrashScreenTests
     {
         /// <summary>
@@ -33,13 +37,29 @@ namespace Asteroids.Tests
                 RedirectStandardOutput = true,
             };
             start.Environment["ASTEROIDS_MESSAGEBOX_BUTTON"] = "0";
-            using (Process game = Process.Start(start))
+            StringBuilder errors = new StringBuilder();
+            using (ManualResetEventSlim answered = new ManualResetEventSlim())
+            using (Process game = new Process { StartInfo = start })
             {
-                string errors = game.StandardError.ReadToEnd();
-                Assert.True(game.WaitForExit(60000));
-                Assert.Contains("Unexpected Error", errors);
-                Assert.Contains("0: Exit to Dashboard", errors);
-                Assert.Contains("-> 0", errors);
+                game.ErrorDataReceived += (sender, e) =>
+                {
+                    lock (errors)
+                        errors.AppendLine(e.Data);
+                    if (e.Data != null && e.Data.Contains("->"))
+                        answered.Set();
+                };
+                game.Start();
+                game.BeginErrorReadLine();
+                game.BeginOutputReadLine();
+                bool shown = answered.Wait(60000);
+                // The box's answer exits the game; a second GL context's teardown can hang in Mesa,
+                // so a game still closing after that is ended here.
+                if (!game.WaitForExit(10000))
+                    game.Kill(true);
+                Assert.True(shown, errors.ToString());
+                Assert.Contains("Unexpected Error", errors.ToString());
+                Assert.Contains("0: Exit to Dashboard", errors.ToString());
+                Assert.Contains("-> 0", errors.ToString());
             }
             Directory.Delete(copy, true);
         }

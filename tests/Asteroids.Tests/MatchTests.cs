@@ -196,8 +196,17 @@ namespace Asteroids.Tests
             Assert.Contains(Bullet.bulletList, b => b.isActive && b.playerID == me.playerId);
 
             host.Press(Keys.C);
-            Assert.NotNull(me.ship.TargetShip);
-            Assert.NotEqual(me.team, me.ship.TargetShip.player.team);
+            Ship target = me.ship.TargetShip;
+            Assert.NotNull(target);
+            Assert.NotEqual(me.team, target.player.team);
+
+            // With the target a few degrees off the nose the missile locks on and V launches it.
+            host.Run(() => me.ship.PointTowardsVector3(
+                target.Position + Vector3.Up * 0.05f * Vector3.Distance(me.ship.Position, target.Position), 1f));
+            host.Frames(1);
+            Assert.True(me.missileLock);
+            host.Press(Keys.V);
+            Assert.Contains(Missile.missileList, m => m.isActive && m.playerId == me.playerId && m.targetShip == target);
 
             host.Press(Keys.P);
             Assert.False(me.ship.isActive);
