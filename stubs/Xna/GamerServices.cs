@@ -47,7 +47,7 @@ namespace Microsoft.Xna.Framework.GamerServices
             Privileges = new GamerPrivileges { AllowPurchaseContent = true };
         }
 
-        public PlayerIndex PlayerIndex { get; private set; }
+        internal PlayerIndex PlayerIndex { get; private set; }
         public GamerPrivileges Privileges { get; private set; }
 
         public static event EventHandler<SignedOutEventArgs> SignedOut;
@@ -55,12 +55,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public class SignedOutEventArgs : EventArgs
     {
-        public SignedOutEventArgs(SignedInGamer gamer)
-        {
-            Gamer = gamer;
-        }
-
-        public SignedInGamer Gamer { get; private set; }
     }
 
     public class SignedInGamerCollection : List<SignedInGamer>
@@ -73,10 +67,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public enum MessageBoxIcon
     {
-        None,
         Error,
-        Warning,
-        Alert,
     }
 
     public static class Guide

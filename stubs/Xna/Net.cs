@@ -23,7 +23,6 @@ namespace Microsoft.Xna.Framework.Net
         Local,
         SystemLink,
         PlayerMatch,
-        Ranked,
     }
 
     public enum NetworkSessionState
@@ -33,22 +32,12 @@ namespace Microsoft.Xna.Framework.Net
         Playing,
     }
 
-    [Flags]
+    /// <summary>Every packet here travels reliably and in order, whichever option is asked.</summary>
     public enum SendDataOptions
     {
-        None = 0,
-        Reliable = 1,
-        InOrder = 2,
-        ReliableInOrder = 3,
-        Chat = 4,
-    }
-
-    public enum NetworkSessionEndReason
-    {
-        ClientSignedOut,
-        HostEndedSession,
-        RemovedByHost,
-        Disconnected,
+        None,
+        Reliable,
+        InOrder,
     }
 
     public class GamerJoinedEventArgs : EventArgs
@@ -63,12 +52,6 @@ namespace Microsoft.Xna.Framework.Net
 
     public class NetworkSessionEndedEventArgs : EventArgs
     {
-        public NetworkSessionEndedEventArgs(NetworkSessionEndReason endReason)
-        {
-            EndReason = endReason;
-        }
-
-        public NetworkSessionEndReason EndReason { get; private set; }
     }
 
     public class InviteAcceptedEventArgs : EventArgs
@@ -87,12 +70,6 @@ namespace Microsoft.Xna.Framework.Net
         public int Length
         {
             get { return (int)BaseStream.Length; }
-        }
-
-        public int Position
-        {
-            get { return (int)BaseStream.Position; }
-            set { BaseStream.Position = value; }
         }
 
         public void Write(Vector3 value)
@@ -177,7 +154,7 @@ namespace Microsoft.Xna.Framework.Net
             IsHost = isHost;
         }
 
-        public NetworkSession Session { get; private set; }
+        internal NetworkSession Session { get; private set; }
         public byte Id { get; private set; }
         public bool IsHost { get; private set; }
         public bool IsLocal { get { return this is LocalNetworkGamer; } }
@@ -245,11 +222,7 @@ namespace Microsoft.Xna.Framework.Net
     public class AvailableNetworkSession
     {
         internal IPEndPoint EndPoint;
-
-        public string HostGamertag { get; internal set; }
-        public int CurrentGamerCount { get; internal set; }
-        public int OpenPublicGamerSlots { get; internal set; }
-        public NetworkSessionType SessionType { get; internal set; }
+        internal NetworkSessionType SessionType;
     }
 
     public class AvailableNetworkSessionCollection : ReadOnlyCollection<AvailableNetworkSession>, IDisposable
@@ -462,16 +435,7 @@ namespace Microsoft.Xna.Framework.Net
                     BinaryReader reply;
                     connection.Receive(out reply);
                     if (reply.ReadBoolean())
-                    {
-                        found.Add(new AvailableNetworkSession
-                        {
-                            EndPoint = endPoint,
-                            SessionType = sessionType,
-                            HostGamertag = reply.ReadString(),
-                            CurrentGamerCount = reply.ReadInt32(),
-                            OpenPublicGamerSlots = reply.ReadInt32(),
-                        });
-                    }
+                        found.Add(new AvailableNetworkSession { EndPoint = endPoint, SessionType = sessionType });
                 }
                 finally
                 {
@@ -568,7 +532,7 @@ namespace Microsoft.Xna.Framework.Net
             {
                 ended = false;
                 if (SessionEnded != null)
-                    SessionEnded(this, new NetworkSessionEndedEventArgs(NetworkSessionEndReason.HostEndedSession));
+                    SessionEnded(this, new NetworkSessionEndedEventArgs());
             }
         }
 
@@ -704,16 +668,7 @@ namespace Microsoft.Xna.Framework.Net
                 if (kind == Connection.FindRequest)
                 {
                     bool open = (NetworkSessionType)body.ReadByte() == sessionType && allGamers.Count < MaxGamers;
-                    connection.Send(Connection.FindReply, w =>
-                    {
-                        w.Write(open);
-                        if (open)
-                        {
-                            w.Write(Host.Gamertag);
-                            w.Write(allGamers.Count);
-                            w.Write(MaxGamers - allGamers.Count);
-                        }
-                    });
+                    connection.Send(Connection.FindReply, w => w.Write(open));
                     connection.Close();
                     return;
                 }
