@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Xunit;
+using static Asteroids.Tests.GameHost;
 
 namespace Asteroids.Tests
 {
@@ -17,11 +18,6 @@ namespace Asteroids.Tests
         public JoinTests(GameHost host)
         {
             this.host = host;
-        }
-
-        static GlobalHelpers Helpers
-        {
-            get { return Game1.globalHelpers; }
         }
 
         static void UsePortOnLoopback()

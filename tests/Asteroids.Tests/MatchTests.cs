@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Particle3DSample;
 using Xunit;
+using static Asteroids.Tests.GameHost;
 
 namespace Asteroids.Tests
 {
@@ -19,11 +20,6 @@ namespace Asteroids.Tests
         public MatchTests(GameHost host)
         {
             this.host = host;
-        }
-
-        static GlobalHelpers Helpers
-        {
-            get { return Game1.globalHelpers; }
         }
 
         [Fact]
@@ -80,6 +76,9 @@ namespace Asteroids.Tests
                     .First(p => Asteroid.gs_asteroidList.All(r => Vector3.Distance(r.boundSph.Center, p) > r.boundSph.Radius + 200));
                 foreach (Player p in new[] { a, b })
                 {
+                    p.kills = 0;
+                    p.deaths = 0;
+                    p.ship.isActive = true;
                     p.ship.Position = clear;
                     p.ship.Bounds.Center = clear;
                     p.ship.lastSectorMapIndex = SectorMap.GetMySectorIndex(clear);
@@ -119,7 +118,10 @@ namespace Asteroids.Tests
             host.Run(() =>
             {
                 Player bot = Helpers.aiPlayers[3];
+                // Far from everyone, with no target left from the first frames of the match.
                 bot.ship.Position = new Vector3(4000, 4000, 4000);
+                bot.ship.TargetShip = null;
+                bot.ship.willCollide = false;
                 GameTime now = new GameTime(TimeSpan.FromSeconds(100), TimeSpan.FromSeconds(0.016));
 
                 bot.Update(now);

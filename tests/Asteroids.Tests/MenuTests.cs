@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Net;
 using Xunit;
+using static Asteroids.Tests.GameHost;
 
 namespace Asteroids.Tests
 {
@@ -18,11 +19,6 @@ namespace Asteroids.Tests
         public MenuTests(GameHost host)
         {
             this.host = host;
-        }
-
-        static GlobalHelpers Helpers
-        {
-            get { return Game1.globalHelpers; }
         }
 
         [Fact]
