@@ -613,6 +613,15 @@ namespace Microsoft.Xna.Framework.Net
                 server.Send(Connection.Ready, w => { w.Write(gamer.Id); w.Write(gamer.IsReady); });
         }
 
+        /// <summary>A gamer as Welcome and GamerJoined carry it: Id, Gamertag, IsHost, IsReady.</summary>
+        static void WriteGamer(BinaryWriter writer, NetworkGamer gamer)
+        {
+            writer.Write(gamer.Id);
+            writer.Write(gamer.Gamertag);
+            writer.Write(gamer.IsHost);
+            writer.Write(gamer.IsReady);
+        }
+
         static void WriteData(BinaryWriter writer, byte gamerId, byte[] data)
         {
             writer.Write(gamerId);
@@ -697,12 +706,7 @@ namespace Microsoft.Xna.Framework.Net
                         w.Write(MaxGamers);
                         w.Write(members.Count);
                         foreach (NetworkGamer member in members)
-                        {
-                            w.Write(member.Id);
-                            w.Write(member.Gamertag);
-                            w.Write(member.IsHost);
-                            w.Write(member.IsReady);
-                        }
+                            WriteGamer(w, member);
                     });
                     clients.Add(connection);
                     pendingJoiners.Add(joiner);
@@ -735,13 +739,7 @@ namespace Microsoft.Xna.Framework.Net
                             pendingJoiners.Remove(joiner);
                         }
                         Add(joiner);
-                        Broadcast(Connection.GamerJoined, w =>
-                        {
-                            w.Write(joiner.Id);
-                            w.Write(joiner.Gamertag);
-                            w.Write(joiner.IsHost);
-                            w.Write(joiner.IsReady);
-                        }, joiner.Connection);
+                        Broadcast(Connection.GamerJoined, w => WriteGamer(w, joiner), joiner.Connection);
                         break;
                     }
                 case Connection.Ready:
