@@ -148,15 +148,23 @@ namespace Asteroids
             }
             else
             {
+                // The failed game is disposed only after the error game has run: disposing it first shuts
+                // SDL down and leaves its GL context for the error game's run loop to delete, which crashes.
+                T first = null;
                 try
                 {
-                    using (var game = new T())
-                        game.Run();
+                    first = new T();
+                    first.Run();
                 }
                 catch (Exception ex)
                 {
                     using (var game = new ExceptionGame(ex))
                         game.Run();
+                }
+                finally
+                {
+                    if (first != null)
+                        first.Dispose();
                 }
             }
         }

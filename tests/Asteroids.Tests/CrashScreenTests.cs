@@ -52,14 +52,15 @@ namespace Asteroids.Tests
                 game.BeginErrorReadLine();
                 game.BeginOutputReadLine();
                 bool shown = answered.Wait(60000);
-                // The box's answer exits the game; a second GL context's teardown can hang in Mesa,
-                // so a game still closing after that is ended here.
-                if (!game.WaitForExit(10000))
+                bool exited = game.WaitForExit(30000);
+                if (!exited)
                     game.Kill(true);
                 Assert.True(shown, errors.ToString());
                 Assert.Contains("Unexpected Error", errors.ToString());
                 Assert.Contains("0: Exit to Dashboard", errors.ToString());
                 Assert.Contains("-> 0", errors.ToString());
+                Assert.True(exited, "still running after the box was answered\n" + errors);
+                Assert.Equal(0, game.ExitCode);
             }
             Directory.Delete(copy, true);
         }
