@@ -283,11 +283,10 @@ namespace Asteroids
             // Since new model file is rotated at an angle
 
             Matrix trans = Matrix.CreateScale(0.7f)
-                         * Matrix.CreateRotationX(90f);
+                         * Matrix.CreateRotationX(MathHelper.ToRadians(90f));
 
-            // Only type 5's sphere centres get the 0.7 scale and the X rotation, so they line up
-            // with that model's orientation. CreateRotationX takes radians, so 90f here is 90
-            // radians, not 90 degrees.
+            // Only type 5's sphere centres get the 0.7 scale and the 90 degree X rotation, so they
+            // line up with that model's orientation.
             for (int i = 0; i < gs_asteroidCollisionSpheres[5].Length; i++)
             {
                 gs_asteroidCollisionSpheres[5][i].Center = 
@@ -792,8 +791,8 @@ namespace Asteroids
         }
 
         /// <summary>
-        /// Rebuilds the per-type world-matrix arrays every frame. Inactive slots are included too,
-        /// with whatever transform they last held.
+        /// Rebuilds the per-type world-matrix arrays every frame from the active slots only, so
+        /// destroyed or not yet spawned rocks are not drawn.
         /// </summary>
         public static void BuildWorldMatrixListSize()
         {
@@ -802,7 +801,8 @@ namespace Asteroids
 
             foreach (Asteroid roid in gs_asteroidList)
             {
-                counts[roid.m_typeIndex]++;
+                if (roid.isActive)
+                    counts[roid.m_typeIndex]++;
             }
 
             for (int i = 0; i < 8; i++)
@@ -814,6 +814,8 @@ namespace Asteroids
 
             foreach (Asteroid roid in gs_asteroidList)
             {
+                if (!roid.isActive)
+                    continue;
                 // The order scale × rotation × translation is required, so each rock scales and
                 // spins about its own centre before it is moved into place.
                 instanceGroup[roid.m_typeIndex][counts[roid.m_typeIndex]++] = roid.modelScaleTransform

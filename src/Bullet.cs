@@ -75,7 +75,8 @@ namespace Asteroids
             }
 
             Player player = Game1.globalHelpers.FindPlayerByID(playerId);
-            if (player == null) return;
+            // With the shooter gone the slot cannot be fired again, so it is left inactive.
+            if (player == null) { bullet.isActive = false; return; }
 
             bullet.isActive = active;
             if (bullet.isActive)
@@ -83,9 +84,12 @@ namespace Asteroids
                 Ship ship = player.ship;
 
                 
-                // Muzzle offset in ship space; the side comes from gun and flips after each shot,
-                // so shots alternate left and right.
-                bullet.position = new Vector3(ship.gun * 2.5f, -3, -10);
+                // Muzzle offset in ship space, per ship type as on the host; the side comes from
+                // gun and flips after each shot, so shots alternate left and right.
+                if (ship.m_typeIndex == 0)
+                    bullet.position = new Vector3(ship.gun * 2.5f, -3, -10);
+                else
+                    bullet.position = new Vector3(ship.gun * 2.0f, -2, -8.5f);
 
                 bullet.position = Vector3.Transform(bullet.position, ship.Rotation);
 
@@ -125,11 +129,15 @@ namespace Asteroids
                 while (ship.bulletTimeFraction >= bulletRate)
                 {
                     Bullet bullet = bulletList[lastBulletIndex];
-                    // If the next ring slot is still in use, the write position goes back to slot
-                    // 0 and firing stops for this frame, though leftover time stays banked.
+                    // If the next ring slot is still in use, the bullets fired so far get their
+                    // particles, the write position goes back to slot 0 and firing stops for this
+                    // frame, though leftover time stays banked.
                     if (bullet.isActive)
                     {
+                        if (startIndex < lastBulletIndex)
+                            Particle3DSample.ParticleSystemManager.AddBulletParticles(player, startIndex, lastBulletIndex - 1);
                         lastBulletIndex = 0;
+                        startIndex = 0;
                         break;
                     }
                     bullet.isActive = true;
@@ -193,7 +201,7 @@ namespace Asteroids
                         Particle3DSample.ParticleSystemManager.AddBulletParticles(player, startIndex, lastBulletIndex - 1);
                 }
             }
-            catch (Exception) { }
+            catch (Exception e) { Console.WriteLine(e.StackTrace); }
         }
 
         public static void AddBulletLocal(Player player, float dt)

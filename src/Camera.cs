@@ -34,9 +34,8 @@ namespace Asteroids
 
         public void SwitchCameraMode(float aspectRatio)
         {
-            // The mode is always forced to chase here, so the range check below never changes it
-            // and callers get chase after every switch.
-            currentCameraMode = CameraMode.chase;
+            // Advances to the next mode; past the last one it wraps back to chase.
+            currentCameraMode++;
             if (currentCameraMode > CameraMode.interior)
             {
                 currentCameraMode = CameraMode.chase;

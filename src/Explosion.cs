@@ -85,7 +85,7 @@ namespace Asteroids
             //
             // audio
             soundExplosion0 = Game1.globalHelpers.Content.Load<SoundEffect>("Audio/Waves/explosion0");
-            soundExplosion1 = Game1.globalHelpers.Content.Load<SoundEffect>("Audio/Waves/explosion0");
+            soundExplosion1 = Game1.globalHelpers.Content.Load<SoundEffect>("Audio/Waves/explosion1");
             soundExplosion2 = Game1.globalHelpers.Content.Load<SoundEffect>("Audio/Waves/explosion2");
             soundExplosion3 = Game1.globalHelpers.Content.Load<SoundEffect>("Audio/Waves/explosion3");
             soundExplosion4 = Game1.globalHelpers.Content.Load<SoundEffect>("Audio/Waves/explosion4");

@@ -203,6 +203,7 @@ namespace Asteroids
 				fireMissile.position += ship.Position;
 				fireMissile.playerId = player.playerId;
 			fireMissile.lifeTime = 10.0f;
+			fireMissile.hitpoints = 3f;
 
 			// Queues the slot index so its state is sent to clients.
 			Missile.gs_updateMissiles.Add(index);

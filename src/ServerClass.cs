@@ -145,8 +145,9 @@ namespace Asteroids
                                     if (tempIndex != -1)
                                     {
                                         // The neighbour's asteroids use the same stride and turn
-                                        // offset as within the sector.
-                                        int tempAsterIndex = tempIndex + collisionTurn + 1;
+                                        // offset as within the sector, from its first asteroid on
+                                        // (there is no self to skip there).
+                                        int tempAsterIndex = tempIndex + collisionTurn;
                                         int tempAsterEnd = m_sectorMap.roidIndex[dIndex].End;
                                         while (tempAsterIndex <= tempAsterEnd)
                                         {
@@ -358,7 +359,7 @@ namespace Asteroids
                                 for (int i2 = 0; i2 < 9; i2++)
                                 {
                                     int dIndex = index + m_sectorMap.NineCheck[i2].dIndex;
-                                    if (dIndex > totalSectorCount)
+                                    if (dIndex >= totalSectorCount)
                                     {
                                         continue; // out of bounds
                                     }

@@ -272,8 +272,8 @@ namespace Asteroids
 				turningSpeed *= 2;
 				Rotation *= Quaternion.CreateFromYawPitchRoll(yaw, pitch, roll);
 				// Ships other than the local one drift 1% per frame towards the host's rotation,
-				// which hides jumps in orientation.
-				if (this != Game1.globalHelpers.currentPlayer.ship)
+				// which hides jumps in orientation. With no local player, every ship drifts.
+				if ((Game1.globalHelpers.currentPlayer == null) || (this != Game1.globalHelpers.currentPlayer.ship))
 				{
 					Rotation = Quaternion.Slerp(this.Rotation, this.ServerRotation, 0.01f);
 				}
@@ -893,7 +893,7 @@ namespace Asteroids
 			gs_shipEffects[m_typeIndex].Parameters["xAmbient"].SetValue(GlobalHelpers.gs_globalHelpers.m_worldAmbientColor);
 			gs_shipEffects[m_typeIndex].Parameters["xDiffuseDirection"].SetValue(GlobalHelpers.gs_globalHelpers.m_worldLightSun);
 			gs_shipEffects[m_typeIndex].Parameters["xDiffuse"].SetValue(GlobalHelpers.gs_globalHelpers.m_worldLightSunColor);
-			gs_shipEffects[m_typeIndex].Parameters["xSpecularColor"].SetValue(new Vector4(0.1f, 0.1f, 0.1f, 1.0f));
+			gs_shipEffects[m_typeIndex].Parameters["xSpecularColor"].SetValue(gs_shipSpecularColors[m_typeIndex]);
 			gs_shipEffects[m_typeIndex].Parameters["xDiffuse2Direction"].SetValue(GlobalHelpers.gs_globalHelpers.m_worldLightCluster);
 			gs_shipEffects[m_typeIndex].Parameters["xDiffuse2"].SetValue(GlobalHelpers.gs_globalHelpers.m_worldLightClusterColor);
 		    Game1.globalHelpers.graphics.GraphicsDevice.BlendState = BlendState.NonPremultiplied;

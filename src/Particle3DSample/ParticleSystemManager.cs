@@ -66,9 +66,9 @@ namespace Particle3DSample
                 // Gray shrinks by 2% per quad, so the red-channel Random value dims along the
                 // block (0.25, 0.245, ...).
                 gray *= 0.98f;
-                // Alpha is 1.0 - 0.5 * i, so only quads 0 and 1 start above zero; later quads get
-                // a negative alpha value.
-                Color finalColor = Color.FromNonPremultiplied(new Vector4(1.0f, 0.85f, 0.65f, 1.0f - 0.5f * i));
+                // Alpha is 1.0 - 0.05 * i, so the block fades from 1.0 at the first quad to 0.2 at
+                // the last.
+                Color finalColor = Color.FromNonPremultiplied(new Vector4(1.0f, 0.85f, 0.65f, 1.0f - 0.05f * i));
                 corner.Z = size * 2;
                 m_bulletBlock[i * 4].Corner = new Byte4(corner);
                 m_bulletBlock[i * 4].Position = Vector3.Zero;

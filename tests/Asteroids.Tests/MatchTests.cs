@@ -61,6 +61,14 @@ namespace Asteroids.Tests
 
             // Lit asteroids and the HUD cover a good part of the screen.
             Assert.True(pixels.Count(c => c.R + c.G + c.B > 60) > pixels.Length / 10);
+
+            // A destroyed rock is left out of the instanced draw.
+            host.Run(() =>
+            {
+                Asteroid.gs_asteroidList[5].isActive = false;
+                Asteroid.BuildWorldMatrixListSize();
+                Assert.Equal(199, Asteroid.instanceGroup.Sum(group => group.Length));
+            });
         }
 
         [Fact]
@@ -84,6 +92,12 @@ namespace Asteroids.Tests
                     p.ship.lastSectorMapIndex = SectorMap.GetMySectorIndex(clear);
                     p.ship.hitpoints = 20;
                 }
+                // A ship in the first sector of the last layer (900) looks at no sector past the map.
+                Ship corner = Helpers.aiPlayers[5].ship;
+                corner.isActive = true;
+                corner.Position = corner.Bounds.Center = new Vector3(-4500, -4500, 4500);
+                corner.lastSectorMapIndex = SectorMap.GetMySectorIndex(corner.Position);
+                Assert.Equal(900, corner.lastSectorMapIndex);
 
                 for (int turn = 0; turn < 5; turn++)
                     Helpers.m_serverClass.CheckCollisions();
@@ -173,6 +187,9 @@ namespace Asteroids.Tests
                 tracers.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(3)));
                 Assert.Equal(0, tracers.GetDrawingParticleCount());
 
+                // Every quad of the tracer block starts visible.
+                Assert.All(ParticleSystemManager.m_bulletBlock, v => Assert.True(v.StartColor.A > 0));
+
                 // Far from the camera a bullet gets a block of three tracer quads.
                 ParticleSystemManager.AddBulletParticles(player, 0, 0);
                 Assert.Equal(3, tracers.GetDrawingParticleCount());
@@ -209,6 +226,12 @@ namespace Asteroids.Tests
             Assert.True(me.missileLock);
             host.Press(Keys.V);
             Assert.Contains(Missile.missileList, m => m.isActive && m.playerId == me.playerId && m.targetShip == target);
+
+            // Enter switches the camera into the cockpit and back behind the ship.
+            host.Press(Keys.Enter);
+            Assert.Equal(Camera.CameraMode.interior, me.playerCamera.currentCameraMode);
+            host.Press(Keys.Enter);
+            Assert.Equal(Camera.CameraMode.chase, me.playerCamera.currentCameraMode);
 
             host.Press(Keys.P);
             Assert.False(me.ship.isActive);
