@@ -570,6 +570,7 @@ namespace Asteroids
 
                 foreach (Player player in globalHelpers.aiPlayers)
                 {
+                    if (player == null) continue;
                     if(player.deaths < globalHelpers.gameManager.numSpawns + 1)
                     {
                         if (player.team == 0)
@@ -1417,7 +1418,7 @@ namespace Asteroids
                 Player player1 = networkPlayer.Tag as Player;
 
                 if (player1 == null)
-                    return;
+                    continue;
 
                 Ship temp = player1.ship;
                 if(temp.isActive)

@@ -294,31 +294,35 @@ namespace Asteroids
             client.Initilialize(gamer);
         }
         /// <summary>
-        /// Handlers are added with +=, so each call adds another subscription. SignedOut is a
-        /// static event, which means its subscriptions build up every time this method runs.
+        /// The session events belong to the new session. SignedOut is a static event, so the
+        /// handler is taken off before it is added, and it stays subscribed once.
         /// </summary>
         void HookSessionEvents()
         {
             Game1.globalHelpers.networkSession.GamerJoined += GamerJoinedEventHandler;
             Game1.globalHelpers.networkSession.SessionEnded += SessionEndedEventHandler;
 
+            SignedInGamer.SignedOut -= Gamer_SignedOut;
             SignedInGamer.SignedOut += Gamer_SignedOut;
         }
         private void Gamer_SignedOut(object sender, SignedOutEventArgs e)
         {
-            // If the gamer on the current controller has signed out, the whole session is
-            // disposed. Otherwise, only the sender's Player is re-initialized with no gamer.
+            // If the gamer on the current controller has signed out, the session, if any, is
+            // disposed. Otherwise, only the sender's Player, if it has one, is re-initialized
+            // with no gamer.
             if (Gamer.SignedInGamers[GlobalHelpers.gs_globalHelpers.currentPlayerController] == null)
             {
-                Game1.globalHelpers.networkSession.Dispose();
+                if (Game1.globalHelpers.networkSession != null)
+                    Game1.globalHelpers.networkSession.Dispose();
                 return;
             }
             else
             {
                 Gamer g = (Gamer)sender;
-                NetworkGamer ng = (NetworkGamer)sender;
-                Player p = (Player)g.Tag;
-                p.Initilialize(null);
+                NetworkGamer ng = sender as NetworkGamer;
+                Player p = g.Tag as Player;
+                if (p != null)
+                    p.Initilialize(null);
             }
         }
         void GamerJoinedEventHandler(object sender, GamerJoinedEventArgs e)
@@ -569,6 +573,7 @@ namespace Asteroids
                             {
                                 maxTotalPlayers += 2;
                             }
+                            Game1.globalHelpers.networkSession.MaxGamers = maxTotalPlayers;
                             Game1.globalHelpers.THEGAME.writeTeams = true;
                             break;
                         }
@@ -724,14 +729,14 @@ namespace Asteroids
                             break;
                         }
                 }
-                // MaxGamers is only written after a left input. A right input changes
-                // maxTotalPlayers, but the session is not updated until the next left input.
+                // After a left input the host writes MaxGamers (a right input on TotalPlayerNum
+                // writes it above); only the host may set it.
                 if (Game1.globalHelpers.networkSession == null)
                 {
                     return;
                 }
-                // Writing MaxGamers here happens after Leave may have disposed the session.
-                Game1.globalHelpers.networkSession.MaxGamers = maxTotalPlayers;
+                if (Game1.globalHelpers.networkSession.IsHost)
+                    Game1.globalHelpers.networkSession.MaxGamers = maxTotalPlayers;
             }
 
             // If Leave disposed or cleared the session during this frame, the code goes back to

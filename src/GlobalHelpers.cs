@@ -172,13 +172,14 @@ namespace Asteroids
                     currentIndex++;
                 }
 
-                // An unknown AI id creates a new AI player in the first empty slot. That player
-                // receives a fresh id from lastId, not the requested one. When all 16 slots are
-                // full, the -1 sentinel is returned.
+                // An unknown AI id creates a new AI player in the first empty slot, under the
+                // requested id so that later lookups find it. When all 16 slots are full, the -1
+                // sentinel is returned.
                 if (!playerExists && nextFreeIndex >= 0)
                 {
                     Game1.globalHelpers.aiPlayers[nextFreeIndex] = new Player();
                     Game1.globalHelpers.aiPlayers[nextFreeIndex].Initilialize(null);
+                    Game1.globalHelpers.aiPlayers[nextFreeIndex].playerId = playerId;
                     p = Game1.globalHelpers.aiPlayers[nextFreeIndex];
                 }
             }

@@ -354,6 +354,7 @@ namespace Microsoft.Xna.Framework.Net
         readonly List<Connection> clients = new List<Connection>();
         Connection server;
         int nextId = 1;
+        int maxGamers;
         bool ended;
 
         public static event EventHandler<InviteAcceptedEventArgs> InviteAccepted;
@@ -364,7 +365,7 @@ namespace Microsoft.Xna.Framework.Net
         NetworkSession(NetworkSessionType sessionType, int maxGamers, bool isHost)
         {
             this.sessionType = sessionType;
-            MaxGamers = maxGamers;
+            this.maxGamers = maxGamers;
             IsHost = isHost;
             SessionState = NetworkSessionState.Lobby;
             AllGamers = new GamerCollection<NetworkGamer>(allGamers);
@@ -379,7 +380,18 @@ namespace Microsoft.Xna.Framework.Net
         public bool IsHost { get; private set; }
         public bool IsDisposed { get; private set; }
         public NetworkSessionState SessionState { get; private set; }
-        public int MaxGamers { get; set; }
+
+        /// <summary>Only the host may change it: elsewhere it throws InvalidOperationException.</summary>
+        public int MaxGamers
+        {
+            get { return maxGamers; }
+            set
+            {
+                if (!IsHost)
+                    throw new InvalidOperationException("Only the host can set MaxGamers.");
+                maxGamers = value;
+            }
+        }
 
         public bool IsEveryoneReady
         {
@@ -466,7 +478,7 @@ namespace Microsoft.Xna.Framework.Net
             session.server = connection;
             byte myId = welcome.ReadByte();
             session.SessionState = (NetworkSessionState)welcome.ReadByte();
-            session.MaxGamers = welcome.ReadInt32();
+            session.maxGamers = welcome.ReadInt32();
             for (int count = welcome.ReadInt32(); count > 0; count--)
             {
                 byte id = welcome.ReadByte();

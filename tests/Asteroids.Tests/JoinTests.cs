@@ -63,6 +63,9 @@ namespace Asteroids.Tests
                 Exchange(hostSession);
                 Assert.Equal(me.Id, joined.Id);
 
+                // Left on the game's lobby leaves the session's limit, which only the host sets.
+                host.Press(Keys.Left);
+
                 // The game's team change reaches the host as a PlayerChangeTeams packet.
                 host.Press(Keys.X);
                 Exchange(hostSession);
@@ -115,6 +118,20 @@ namespace Asteroids.Tests
                 Assert.Same(mine, Helpers.currentPlayer);
                 Ship hostShip = ((Player)session.Host.Tag).ship;
                 Assert.InRange(Microsoft.Xna.Framework.Vector3.Distance(new Microsoft.Xna.Framework.Vector3(10, 20, 30), hostShip.ServerPosition), 0, 10);
+
+                // Two updates for one AI player make one player under the host's id.
+                for (int i = 0; i < 2; i++)
+                {
+                    writer.Write((byte)Game1.PacketType.Player);
+                    writer.Write(300);
+                    writer.Write(new Microsoft.Xna.Framework.Vector3(1, 2, 3));
+                    writer.Write(Microsoft.Xna.Framework.Quaternion.Identity);
+                    writer.Write(50.0);
+                    writer.Write(true);
+                }
+                hostGamer.SendData(writer, SendDataOptions.InOrder);
+                Exchange(hostSession);
+                Assert.Equal(300, Assert.Single(Helpers.aiPlayers, p => p != null).playerId);
 
                 // The host ending its session returns the game to the title menu.
                 host.Run(() => hostSession.Dispose());

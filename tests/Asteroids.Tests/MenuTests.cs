@@ -71,6 +71,7 @@ namespace Asteroids.Tests
             host.Press(Keys.Down);                  // TotalPlayerNum
             host.Press(Keys.Right);
             Assert.Equal(2, manager.maxTotalPlayers);
+            Assert.Equal(2, Helpers.networkSession.MaxGamers);
             host.Press(Keys.Left);
             Assert.Equal(16, manager.maxTotalPlayers);
             Assert.Equal(16, Helpers.networkSession.MaxGamers);
