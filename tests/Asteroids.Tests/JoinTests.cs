@@ -105,12 +105,17 @@ namespace Asteroids.Tests
 
                 // The match starts on the game before the host's first match packets are read.
                 host.Run(() => hostSession.StartGame());
-                writer.Write((byte)Game1.PacketType.Player);
-                writer.Write((int)hostGamer.Id);
-                writer.Write(new Microsoft.Xna.Framework.Vector3(10, 20, 30));
-                writer.Write(Microsoft.Xna.Framework.Quaternion.Identity);
-                writer.Write(50.0);
-                writer.Write(true);
+                // A Player packet: id, position, rotation, speed, ship active.
+                Action<int, Microsoft.Xna.Framework.Vector3> writePlayer = (id, position) =>
+                {
+                    writer.Write((byte)Game1.PacketType.Player);
+                    writer.Write(id);
+                    writer.Write(position);
+                    writer.Write(Microsoft.Xna.Framework.Quaternion.Identity);
+                    writer.Write(50.0);
+                    writer.Write(true);
+                };
+                writePlayer(hostGamer.Id, new Microsoft.Xna.Framework.Vector3(10, 20, 30));
                 hostGamer.SendData(writer, SendDataOptions.InOrder);
                 Exchange(hostSession);
                 host.Frames(2);
@@ -120,15 +125,8 @@ namespace Asteroids.Tests
                 Assert.InRange(Microsoft.Xna.Framework.Vector3.Distance(new Microsoft.Xna.Framework.Vector3(10, 20, 30), hostShip.ServerPosition), 0, 10);
 
                 // Two updates for one AI player make one player under the host's id.
-                for (int i = 0; i < 2; i++)
-                {
-                    writer.Write((byte)Game1.PacketType.Player);
-                    writer.Write(300);
-                    writer.Write(new Microsoft.Xna.Framework.Vector3(1, 2, 3));
-                    writer.Write(Microsoft.Xna.Framework.Quaternion.Identity);
-                    writer.Write(50.0);
-                    writer.Write(true);
-                }
+                writePlayer(300, new Microsoft.Xna.Framework.Vector3(1, 2, 3));
+                writePlayer(300, new Microsoft.Xna.Framework.Vector3(1, 2, 3));
                 hostGamer.SendData(writer, SendDataOptions.InOrder);
                 Exchange(hostSession);
                 Assert.Equal(300, Assert.Single(Helpers.aiPlayers, p => p != null).playerId);
