@@ -107,7 +107,7 @@ namespace Asteroids
             this.TargetElapsedTime = TimeSpan.FromTicks(333333L);
             globalHelpers.aspectRatio = (float)globalHelpers.graphics.PreferredBackBufferWidth / (float)globalHelpers.graphics.PreferredBackBufferHeight;
             Content.RootDirectory = "Content";
-            Components.Add(new Microsoft.Xna.Framework.GamerServices.GamerServicesComponent(this));
+            Components.Add(new GamerServicesComponent(this));
             Particle3DSample.ParticleSystemManager.Initialize(this, Content);
         }
 
@@ -259,7 +259,7 @@ namespace Asteroids
             MinimapBGBRect.Width = (int)((double)MinimapBGBRect.Width * miniMapScale);
             MinimapBGBRect.X = (int)((double)globalHelpers.graphics.GraphicsDevice.Viewport.Width - (double)(minimapOffset * 4) * miniMapScale);
             MinimapBGBRect.Y = (int)((double)globalHelpers.graphics.GraphicsDevice.Viewport.Height - (double)(minimapOffset * 4) * miniMapScale);
-            miniMapItemOrigin = new Vector2((float)(NextMinimapItem.Height / 2), (float)(NextMinimapItem.Width / 2));
+            miniMapItemOrigin = new Vector2(NextMinimapItem.Height / 2, NextMinimapItem.Width / 2);
 
             redtargetPrime = new RenderTarget2D(GraphicsDevice, 100, 100);
             redtargetLock = new RenderTarget2D(GraphicsDevice, 100, 100);
@@ -336,7 +336,7 @@ namespace Asteroids
                         globalHelpers.packetWriter.Write(player.deaths);
                         globalHelpers.packetWriter.Write(player.kills);
                         globalHelpers.packetWriter.Write(player.playerName);
-                        globalHelpers.packetWriter.Write((double)10.0f);
+                        globalHelpers.packetWriter.Write(10.0);
                     }
                     writeTeams = false;
                     gamer2.SendData(globalHelpers.packetWriter, SendDataOptions.None);
@@ -786,7 +786,7 @@ namespace Asteroids
                 lock (Missile.gs_updateMissiles)
                 {
                     Missile.gs_updateMissiles.Clear();
-                };
+                }
             }
 
             if (globalHelpers.packetWriter.Length > 0)
@@ -810,31 +810,29 @@ namespace Asteroids
                 {
                     Player remotePlayer = sender.Tag as Player;
 
-                    byte b = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadByte();
+                    byte b = globalHelpers.packetReader.ReadByte();
                     if (b == (byte)Game1.PacketType.PlayerChangeTeams)
                     {
-                        Player player = remotePlayer;
-                        player.team = ((remotePlayer.team == 0) ? 1 : 0);
+                        remotePlayer.team = (remotePlayer.team == 0) ? 1 : 0;
                         writeTeams = true;
                     }
 
                     if (b == (byte)Game1.PacketType.ClientUpdate)
                     {
-                        remotePlayer.ship.NetworkUpdate(reader.ReadVector3(), reader.ReadQuaternion(), (float)((System.IO.BinaryReader)reader).ReadDouble());
-                        bool flag = ((System.IO.BinaryReader)reader).ReadBoolean();
-                        if (flag)
+                        remotePlayer.ship.NetworkUpdate(reader.ReadVector3(), reader.ReadQuaternion(), (float)reader.ReadDouble());
+                        if (reader.ReadBoolean())
                         {
                             remotePlayer.ship.isActive = true;
                             remotePlayer.ship.hitpoints = 30f;
                         }
 
-                        int num = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                        bool fire = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadBoolean();
-                        int pid = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                        int bulletCount = globalHelpers.packetReader.ReadInt32();
+                        bool fire = globalHelpers.packetReader.ReadBoolean();
+                        int pid = globalHelpers.packetReader.ReadInt32();
 
-                        num = Math.Min(num, Bullet.bulletList.Count());
+                        bulletCount = Math.Min(bulletCount, Bullet.bulletList.Count());
 
-                        for (int i = 0; i < num; ++i)
+                        for (int i = 0; i < bulletCount; ++i)
                         {
                             Bullet.AddBulletServer(remotePlayer, delta);
                         }
@@ -863,16 +861,16 @@ namespace Asteroids
                 //I dont think this loop is needed, but I wrote it in test provide, so cant hurt
                 while (globalHelpers.packetReader.Position < globalHelpers.packetReader.Length)
                 {
-                    byte b = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadByte();
+                    byte b = globalHelpers.packetReader.ReadByte();
                     switch ((Game1.PacketType)b)
                     {
                         case Game1.PacketType.Player:
                             {
-                                int reamoteId = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                int reamoteId = globalHelpers.packetReader.ReadInt32();
                                 Vector3 position = globalHelpers.packetReader.ReadVector3();
                                 Quaternion rotation = globalHelpers.packetReader.ReadQuaternion();
-                                float speed = (float)((System.IO.BinaryReader)globalHelpers.packetReader).ReadDouble();
-                                bool shipIsActive = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadBoolean();
+                                float speed = (float)globalHelpers.packetReader.ReadDouble();
+                                bool shipIsActive = globalHelpers.packetReader.ReadBoolean();
 
                                 Player player = globalHelpers.FindPlayerByID(reamoteId);
 
@@ -890,38 +888,38 @@ namespace Asteroids
                             }
                         case Game1.PacketType.RoidFull:
                             {
-                                int roidIndex = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                int roidIndex = globalHelpers.packetReader.ReadInt32();
                                 ReadAsteroidState(roidIndex);
                                 break;
                             }
                         case Game1.PacketType.RoidUpdates:
                             {
-                                int roidIndex = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                int roidIndex = globalHelpers.packetReader.ReadInt32();
                                 ReadAsteroidState(roidIndex);
                                 break;
                             }
                         case Game1.PacketType.BulletFull:
                             {
-                                int bulletIndex = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                int bulletIndex = globalHelpers.packetReader.ReadInt32();
                                 break;
                             }
                         case Game1.PacketType.BulletUpdates:
                             {
-                                int bulletIndex = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                bool isActive = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadBoolean();
-                                int playerId = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                int bulletIndex = globalHelpers.packetReader.ReadInt32();
+                                bool isActive = globalHelpers.packetReader.ReadBoolean();
+                                int playerId = globalHelpers.packetReader.ReadInt32();
                                 Bullet.UpdateClientBullet(bulletIndex, isActive, playerId);
                                 break;
                             }
                         case Game1.PacketType.MissileUpdates:
                             {
-                                int missileIndex = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                bool isActive = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadBoolean();
-                                int playerId = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                int missileIndex = globalHelpers.packetReader.ReadInt32();
+                                bool isActive = globalHelpers.packetReader.ReadBoolean();
+                                int playerId = globalHelpers.packetReader.ReadInt32();
                                 Vector3 position = globalHelpers.packetReader.ReadVector3();
                                 Quaternion rotation = globalHelpers.packetReader.ReadQuaternion();
-                                float speed = (float)((System.IO.BinaryReader)globalHelpers.packetReader).ReadDouble();
-                                int targetShipId = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                float speed = (float)globalHelpers.packetReader.ReadDouble();
+                                int targetShipId = globalHelpers.packetReader.ReadInt32();
 
 
                                 Missile.UpdateClientMissile(missileIndex, isActive, playerId, position, rotation, speed, targetShipId);
@@ -931,35 +929,35 @@ namespace Asteroids
                             {
                                 var pos = globalHelpers.packetReader.ReadVector3();
                                 var dir = globalHelpers.packetReader.ReadVector3();
-                                var size = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                var size = globalHelpers.packetReader.ReadInt32();
                                 Explosion.AddExplosion(pos, dir, size);
                                 break;
                             }
                         case Game1.PacketType.GameState:
                             {
-                                globalHelpers.gameManager.maxGameTimeSetting = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                globalHelpers.gameManager.numSpawns = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                globalHelpers.gameManager.gameOver = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadBoolean();
-                                globalHelpers.gameManager.difficulty = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadString();
-                                globalHelpers.gameManager.fillWithAI = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadBoolean();
-                                globalHelpers.gameManager.maxKills = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                globalHelpers.gameManager.maxTotalPlayers = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
+                                globalHelpers.gameManager.maxGameTimeSetting = globalHelpers.packetReader.ReadInt32();
+                                globalHelpers.gameManager.numSpawns = globalHelpers.packetReader.ReadInt32();
+                                globalHelpers.gameManager.gameOver = globalHelpers.packetReader.ReadBoolean();
+                                globalHelpers.gameManager.difficulty = globalHelpers.packetReader.ReadString();
+                                globalHelpers.gameManager.fillWithAI = globalHelpers.packetReader.ReadBoolean();
+                                globalHelpers.gameManager.maxKills = globalHelpers.packetReader.ReadInt32();
+                                globalHelpers.gameManager.maxTotalPlayers = globalHelpers.packetReader.ReadInt32();
                                 break;
                             }
                         case Game1.PacketType.PlayerFullUpdate:
                             {
-                                int remotePlayerID = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                byte remoteTeam = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadByte();
-                                int fId = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                int kills = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadInt32();
-                                string playerName = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadString();
-                                float shipHP = (float)((System.IO.BinaryReader)globalHelpers.packetReader).ReadDouble();
+                                int remotePlayerID = globalHelpers.packetReader.ReadInt32();
+                                byte remoteTeam = globalHelpers.packetReader.ReadByte();
+                                int deaths = globalHelpers.packetReader.ReadInt32();
+                                int kills = globalHelpers.packetReader.ReadInt32();
+                                string playerName = globalHelpers.packetReader.ReadString();
+                                float shipHP = (float)globalHelpers.packetReader.ReadDouble();
 
                                 Player player = globalHelpers.FindPlayerByID(remotePlayerID);
                                 if (player != null && player.playerId != -1)
                                 {
                                     player.kills = kills;
-                                    player.deaths = fId;
+                                    player.deaths = deaths;
                                     player.playerName = playerName;
                                     player.team = remoteTeam;
                                     player.ship.hitpoints = shipHP;
@@ -978,7 +976,7 @@ namespace Asteroids
 
         private void ReadAsteroidState(int roidIndex)
         {
-            bool roidIsActive = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadBoolean();
+            bool roidIsActive = globalHelpers.packetReader.ReadBoolean();
             bool roidInRange = roidIndex >= 0 && roidIndex < Asteroid.gs_asteroidList.Count();
 
             if (roidInRange)
@@ -990,8 +988,8 @@ namespace Asteroids
                 Quaternion rotation = globalHelpers.packetReader.ReadQuaternion();
                 Quaternion dRot = globalHelpers.packetReader.ReadQuaternion();
                 Vector3 velocity = globalHelpers.packetReader.ReadVector3();
-                byte size = ((System.IO.BinaryReader)globalHelpers.packetReader).ReadByte();
-                int typeIndex = (int)((System.IO.BinaryReader)globalHelpers.packetReader).ReadByte();
+                byte size = globalHelpers.packetReader.ReadByte();
+                int typeIndex = globalHelpers.packetReader.ReadByte();
 
                 if (roidInRange)
                 {
@@ -1160,8 +1158,7 @@ namespace Asteroids
 
         private void DrawMenu()
         {
-            string message = string.Empty;
-            message = "A = create session\nX = credits";
+            string message = "A = create session\nX = credits";
 
             spriteBatch.Begin();
             int rando = globalHelpers.random.Next(90, 200);

@@ -319,7 +319,6 @@ namespace Asteroids
             else
             {
                 Gamer g = (Gamer)sender;
-                NetworkGamer ng = sender as NetworkGamer;
                 Player p = g.Tag as Player;
                 if (p != null)
                     p.Initilialize(null);

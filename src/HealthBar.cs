@@ -68,8 +68,8 @@ namespace Asteroids
 
 
             m_quadVertsConsole = new VertexPositionTexture[6];
-            float width = (float)m_consoleWidth;
-            float height = (float)m_consoleHeight;
+            float width = m_consoleWidth;
+            float height = m_consoleHeight;
             // Texture v runs opposite to y, so the texture's top row lands at the quad's top edge
             // (y = height).
             m_quadVertsConsole[0] = new VertexPositionTexture(new Vector3(0.0f, 0.0f, 0.0f), new Vector2(0.0f, 1.0f));
@@ -80,8 +80,8 @@ namespace Asteroids
             m_quadVertsConsole[4] = new VertexPositionTexture(new Vector3(width, height, 0.0f), new Vector2(1.0f, 0.0f));
             m_quadVertsConsole[5] = new VertexPositionTexture(new Vector3(width, 0.0f, 0.0f), new Vector2(1.0f, 1.0f));
 
-            width = (float)m_gbarWidth;
-            height = (float)m_gbarHeight;
+            width = m_gbarWidth;
+            height = m_gbarHeight;
             m_quadVerts = new VertexPositionTexture[6];
             m_quadVerts[0] = new VertexPositionTexture(new Vector3(0.0f, 0.0f, 0.0f), new Vector2(0.0f, 1.0f));
             m_quadVerts[1] = new VertexPositionTexture(new Vector3(0.0f, height, 0.0f), new Vector2(0.0f, 0.0f));
@@ -113,7 +113,7 @@ namespace Asteroids
             // The HUD must not be depth-tested against the 3D scene. Default is restored at the
             // end of Draw.
             Game1.globalHelpers.graphics.GraphicsDevice.DepthStencilState = DepthStencilState.None;
-            Game1.globalHelpers.graphics.GraphicsDevice.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.NonPremultiplied;
+            Game1.globalHelpers.graphics.GraphicsDevice.BlendState = BlendState.NonPremultiplied;
 
             m_hbEffect.CurrentTechnique = m_hbEffect.Techniques["HealthBar"];
             // The own bar sits near the top left, with its top at the console's top, 1 -

@@ -150,9 +150,9 @@ namespace Asteroids
 		/// </summary>
 		public static bool AddMissileLocal(Player player, Ship targetShip)
 		{
-			foreach (Missile missile2 in Missile.missileList)
+			foreach (Missile missile in Missile.missileList)
 			{
-				if (missile2.isActive && missile2.playerId == player.playerId)
+				if (missile.isActive && missile.playerId == player.playerId)
 					return false;
 			}
 			Game1.globalHelpers.localFireMissile = true;
@@ -169,9 +169,9 @@ namespace Asteroids
 		public static bool AddMissileServer(Player player, Ship targetShip)
 		{
 			Ship ship = player.ship;
-			foreach (Missile missile2 in Missile.missileList)
+			foreach (Missile missile in Missile.missileList)
 			{
-				if (missile2.isActive && missile2.playerId == player.playerId)
+				if (missile.isActive && missile.playerId == player.playerId)
 					return false;
 			}
 
@@ -267,7 +267,6 @@ namespace Asteroids
 						}
 						if (missile.targetShip != null)
 						{
-							float num1 = (missile.position - missile.targetShip.Position).LengthSquared();
 							// Aims 10 units ahead of the target along its facing, which leads a
 							// moving ship.
 							missile.PointTowardsVector3(missile.targetShip.Position + (Vector3.Transform(Vector3.Forward, missile.targetShip.Rotation) * 10f), 0.1f, dt);
@@ -278,8 +277,7 @@ namespace Asteroids
 							if (Game1.globalHelpers.m_serverClass.m_sectorMap != null)
 								missile.lastSectorMapIndex = SectorMap.GetMySectorIndex(missile.position);
 						}
-						Missile missile1 = missile;
-						ParticleSystemManager.EmitMissileSmokeTrail(missile1, dt);
+						ParticleSystemManager.EmitMissileSmokeTrail(missile, dt);
 					}
 				}
 			}
@@ -290,15 +288,15 @@ namespace Asteroids
 			// Casts a ray from the previous frame's position along the heading, so a fast missile
 			// that passes right through a rock in one step still registers the hit.
 			Ray ray = new Ray(lastPosition, Vector3.Transform(Vector3.Forward, rotation));
-			float? nullable = other.boundSph.Intersects(ray);
-			if (nullable.HasValue)
+			float? distance = other.boundSph.Intersects(ray);
+			if (distance.HasValue)
 			{
 				float distanceSquared = Vector3.DistanceSquared(lastPosition, position);
-				nullable = other.boundSph.Intersects(ray);
+				distance = other.boundSph.Intersects(ray);
 				// Intersects returns a distance, so comparing its square with the squared step
 				// length limits hits to this frame's travel. The broad bounding sphere is tested
 				// before the finer per-type collision spheres.
-				if (nullable * nullable < distanceSquared)
+				if (distance * distance < distanceSquared)
 				{
 					int csize = Asteroid.gs_asteroidCollisionSpheres[other.m_typeIndex].Length;
 					bool intersect = false;
@@ -310,8 +308,8 @@ namespace Asteroids
 						// radius is scaled by size*2.
 						bounds.Center = other.boundSph.Center + Vector3.Transform(bounds.Center, other.modelScaleTransform * Matrix.CreateFromQuaternion(other.rotation));
 						bounds.Radius *= other.size * 2.0f;
-						float? nullable2 = bounds.Intersects(ray);
-						intersect = (nullable2.HasValue) && (nullable2 * nullable2 < distanceSquared);
+						float? sphereDistance = bounds.Intersects(ray);
+						intersect = (sphereDistance.HasValue) && (sphereDistance * sphereDistance < distanceSquared);
 					}
 					if (intersect)
 					{
@@ -326,14 +324,14 @@ namespace Asteroids
 		public void IntersectShip(Ship other)
 		{
 			Ray ray = new Ray(position, Vector3.Transform(Vector3.Forward, rotation));
-			float? nullable = other.Bounds.Intersects(ray);
-			if (nullable.HasValue)
+			float? distance = other.Bounds.Intersects(ray);
+			if (distance.HasValue)
 			{
 				// The ship test allows ten times the squared step length, so ship hits use a more
 				// generous window than asteroid hits.
 				float distanceSquared = Vector3.DistanceSquared(lastPosition, position) * 10.0f;
-				nullable = other.Bounds.Intersects(ray);
-				if (nullable * nullable < distanceSquared)
+				distance = other.Bounds.Intersects(ray);
+				if (distance * distance < distanceSquared)
 				{
 					isActive = false;
 					Player player = Game1.globalHelpers.FindPlayerByID(playerId);
@@ -355,9 +353,9 @@ namespace Asteroids
 			Vector3 up = Vector3.Transform(Vector3.Up, rotation);
 			// CreateLookAt builds a view matrix; transposing it gives the rotation that points
 			// Forward along dir. dir must be nonzero and not parallel to up.
-			Matrix LKAT = Matrix.CreateLookAt(Vector3.Zero, dir, up);
-			LKAT = Matrix.Transpose(LKAT);
-			Quaternion q = Quaternion.CreateFromRotationMatrix(LKAT);
+			Matrix lookAt = Matrix.CreateLookAt(Vector3.Zero, dir, up);
+			lookAt = Matrix.Transpose(lookAt);
+			Quaternion q = Quaternion.CreateFromRotationMatrix(lookAt);
 			if (slerpAmount < 1.0f)
 			{
 				Vector3 v1 = Vector3.Transform(Vector3.Forward, this.rotation);

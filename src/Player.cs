@@ -194,11 +194,10 @@ namespace Asteroids
                 }
             }
 
-            foreach (Player gamer in Game1.globalHelpers.aiPlayers)
+            foreach (Player p in Game1.globalHelpers.aiPlayers)
             {
-                if (gamer != this)
+                if (p != this)
                 {
-                    Player p = (gamer as Player);
                     double squaredShipDistance = (p.ship.Position - ship.Position).LengthSquared();
                     if (squaredShipDistance < 70000 && squaredShipDistance < closestDistance && p.ship.isActive)
                     {
@@ -240,8 +239,6 @@ namespace Asteroids
             {
                 return;
             }
-
-            Quaternion lookRot = ship.Rotation;
 
             ship.PointTowardsVector3(target, 0.01f);
             float dt = (float)gameTime.ElapsedGameTime.TotalSeconds;
@@ -365,7 +362,6 @@ namespace Asteroids
             {
                 return;
             }
-            Quaternion lookRot = ship.Rotation;
 
             ship.PointTowardsVector3(target, 0.01f);
 
@@ -402,11 +398,10 @@ namespace Asteroids
                 }
             }
 
-            foreach (Player gamer in Game1.globalHelpers.aiPlayers)
+            foreach (Player p in Game1.globalHelpers.aiPlayers)
             {
-                if (gamer != this)
+                if (p != this)
                 {
-                    Player p = gamer as Player;
                     double squaredShipDistance = (p.ship.Position - ship.Position).LengthSquared();
                     if (squaredShipDistance < 800000 && squaredShipDistance < closestDistance && p.ship.isActive && p.team != this.team)
                     {

@@ -78,7 +78,6 @@ namespace Asteroids
                     y += 36;
                 }
             }
-            int aiID = 1;
             // Bot names are drawn as they stand, without the 12-character limit applied to human
             // names.
             foreach (Player aiPlayer in Game1.globalHelpers.aiPlayers)
@@ -91,7 +90,6 @@ namespace Asteroids
                     spriteBatch.DrawString(Game1.globalHelpers.gameFontScore, String.Format("{0:0.00}", (aiPlayer.kills / Math.Max(1f, aiPlayer.deaths))), new Vector2(850, 330 + y) * scale, Color.GhostWhite, 0, Vector2.Zero, 1, SpriteEffects.None, 0);
                     kills += aiPlayer.kills;
                     deaths += aiPlayer.deaths;
-                    aiID++;
                     y += 36;
                 }
             }
@@ -117,7 +115,6 @@ namespace Asteroids
                 }
             }
 
-            aiID = 1;
             foreach (Player aiPlayer in Game1.globalHelpers.aiPlayers)
             {
                 if (aiPlayer != null && aiPlayer.team == Team.Hunters)
@@ -128,7 +125,6 @@ namespace Asteroids
                     spriteBatch.DrawString(Game1.globalHelpers.gameFontScore, String.Format("{0:0.00}", (aiPlayer.kills / Math.Max(1f, aiPlayer.deaths))), new Vector2(1458, 330 + y) * scale, Color.GhostWhite, 0, Vector2.Zero, 1, SpriteEffects.None, 0);
                     blueKills += aiPlayer.kills;
                     blueDeaths += aiPlayer.deaths;
-                    aiID++;
                     y += 36;
                 }
             }

@@ -108,9 +108,8 @@ namespace Asteroids
 
             foreach (var gamer in Game1.globalHelpers.networkSession.AllGamers)
             {
-                var networkPlayer = (gamer as NetworkGamer).Tag as Player;
-                Ship tempShip = networkPlayer.ship;
-                ShipSectorSort[iterator] = tempShip;
+                var networkPlayer = gamer.Tag as Player;
+                ShipSectorSort[iterator] = networkPlayer.ship;
                 iterator++;
             }
 

@@ -196,7 +196,6 @@ namespace Asteroids
                                     // SHIP CHECK
                                     ship_Start = m_sectorMap.shipIndex[dIndex].Start;
                                     ship_End = m_sectorMap.shipIndex[dIndex].End;
-                                    ship_Start = m_sectorMap.shipIndex[dIndex].Start;
                                     if (ship_Start != -1)
                                     {
                                         ship_End = m_sectorMap.shipIndex[dIndex].End;

@@ -186,11 +186,11 @@ namespace Asteroids
 				this.willCollide = true;
 				return;
 			}
-			float? nullable;
+			float? distance;
 			for (int i = 0; i < this.forwardRays.Length; i++)
 			{
-				nullable = this.forwardRays[i].Intersects(objectSphere);
-				if ((nullable != null) && (nullable <= 435))
+				distance = this.forwardRays[i].Intersects(objectSphere);
+				if ((distance != null) && (distance <= 435))
 				{
 					this.willCollide = true;
 					break;
@@ -236,9 +236,9 @@ namespace Asteroids
 				return;
 			}
 			this.GetMissleLock();
-			foreach (Missile missileRoutine in Missile.missileList)
+			foreach (Missile missile in Missile.missileList)
 			{
-				if (missileRoutine.isActive && isActive && (missileRoutine.targetShip == this))
+				if (missile.isActive && isActive && (missile.targetShip == this))
 				{
 					this.PlayMissileLockAlarm();
 					break;
@@ -334,32 +334,23 @@ namespace Asteroids
 			float totalSeconds = (float)gameTime.ElapsedGameTime.TotalSeconds;
 			// The engine counts as thrusting when speed did not drop and the ship was already
 			// moving. A ship accelerating from a standstill emits no trail on that first frame.
-			bool flag = (this.Speed >= this.LastSpeed) && !((this.LastSpeed == 0f));
-			if (flag)
+			bool thrusting = (this.Speed >= this.LastSpeed) && !((this.LastSpeed == 0f));
+			if (thrusting)
 			{
 				ParticleSystemManager.EmitEngineTrail(this, LastPosition, totalSeconds);
 			}
 			if ((Game1.globalHelpers.currentPlayer != null) && (Game1.globalHelpers.currentPlayer == player))
 			{
-				int num;
-				if (flag)
+				if (thrusting)
 				{
-					Light[] lights = Game1.globalHelpers.m_engineLights;
-					GlobalHelpers helpers;
 					// Each call appends one light at the current engine-light count and advances
 					// the count. A black light is added when not thrusting, so each call adds
 					// exactly one entry either way.
-					num = (helpers = Game1.globalHelpers).m_engineLightCount;
-					helpers.m_engineLightCount = num+1;
-					lights[num] = new Light(this.Position, gs_engineColors[m_typeIndex]);
+					Game1.globalHelpers.m_engineLights[Game1.globalHelpers.m_engineLightCount++] = new Light(this.Position, gs_engineColors[m_typeIndex]);
 				}
 				else
 				{
-					Light[] lightArray2 = Game1.globalHelpers.m_engineLights;
-					GlobalHelpers helpers2;
-					num = (helpers2 = Game1.globalHelpers).m_engineLightCount;
-					helpers2.m_engineLightCount = num+1;
-					lightArray2[num] = new Light(this.Position, 0,0,0);
+					Game1.globalHelpers.m_engineLights[Game1.globalHelpers.m_engineLightCount++] = new Light(this.Position, 0,0,0);
 				}
 			}
 		}
@@ -615,7 +606,7 @@ namespace Asteroids
 			vec1.Normalize();
 			vec2.Normalize();
 			float dot = Vector3.Dot(vec1, vec2);
-			float angle = (float)Math.Acos((double)dot);
+			float angle = (float)Math.Acos(dot);
 			// Lock holds while the target lies within 10 degrees of the nose. GetAIBulletLock uses
 			// the same test with 20 degrees.
 			if (angle < MathHelper.ToRadians(10))
@@ -634,18 +625,18 @@ namespace Asteroids
 			{
 				return;
 			}
-			Vector3 vector = this.TargetShip.Position - this.Position;
-			Vector3 up = Vector3.Transform(Vector3.Up, this.Rotation);
-			Matrix tm1 = Matrix.CreateLookAt(Vector3.Zero, vector, up);
-			tm1 = Matrix.Transpose(tm1);
-			this.targetRotation = Quaternion.CreateFromRotationMatrix(tm1);
-			Vector3 vector3 = Vector3.Transform(Vector3.Forward, this.Rotation);
-			Vector3 vector4 = Vector3.Transform(Vector3.Forward, this.targetRotation);
-			vector3.Normalize();
-			vector4.Normalize();
-			float x = Vector3.Dot(vector3, vector4);
-			float num2 = (float) Math.Acos((double) x);
-			if (num2 < MathHelper.ToRadians(20f))
+			Vector3 cameraPos = this.TargetShip.Position - this.Position;
+			Vector3 cameraUp = Vector3.Transform(Vector3.Up, this.Rotation);
+			Matrix cameraMat = Matrix.CreateLookAt(Vector3.Zero, cameraPos, cameraUp);
+			cameraMat = Matrix.Transpose(cameraMat);
+			this.targetRotation = Quaternion.CreateFromRotationMatrix(cameraMat);
+			Vector3 vec1 = Vector3.Transform(Vector3.Forward, this.Rotation);
+			Vector3 vec2 = Vector3.Transform(Vector3.Forward, this.targetRotation);
+			vec1.Normalize();
+			vec2.Normalize();
+			float dot = Vector3.Dot(vec1, vec2);
+			float angle = (float) Math.Acos(dot);
+			if (angle < MathHelper.ToRadians(20f))
 			{
 				this.player.bulletLock = true;
 			}
@@ -865,7 +856,7 @@ namespace Asteroids
 				vec1.Normalize();
 				vec2.Normalize();
 				float dot = Vector3.Dot(vec1, vec2);
-				float angle = (float)Math.Acos((double)dot);
+				float angle = (float)Math.Acos(dot);
 				// Each call turns by at most a random 0.3 to 3.3 degrees. For example, a 30 degree
 				// error with a 3 degree step gives a slerp amount of 0.1.
 				float adjustBy = MathHelper.ToRadians(((float)Game1.globalHelpers.random.NextDouble() * 3.0f) + 0.3f);

@@ -251,7 +251,7 @@ namespace Particle3DSample
 
             // dt is floored at one 60th of a second, so a very short frame still advances
             // emission.
-            dt = (float)Math.Max(1.0f / 60.0f, dt);
+            dt = Math.Max(1.0f / 60.0f, dt);
             missile.smokeFraction += dt * emissionRate;
             // Spacing divides the frame's travel among the puffs due, so they are spread between
             // lastPosition and position instead of bunching.
@@ -306,7 +306,7 @@ namespace Particle3DSample
                 pos = Vector3.Transform(engineDPos, ship.Rotation);
             else
                 pos = Vector3.Transform(engineDPos_1, ship.Rotation);
-            dt = (float)Math.Max(1.0f / 60.0f, dt);
+            dt = Math.Max(1.0f / 60.0f, dt);
             ship.engineFraction += dt * emissionRate;
             float fractionSpacing = 1.0f / ship.engineFraction;
             float lerpFraction = fractionSpacing * 0.5f;
@@ -347,7 +347,7 @@ namespace Particle3DSample
             float length = Vector3.Distance(GlobalHelpers.gs_globalHelpers.currentPlayer.playerCamera.position, explosion.Position);
             float emissionRate = Math.Min(50.0f, 10000.0f / length);
 
-            dt = (float)Math.Max(1.0f / 60.0f, dt);
+            dt = Math.Max(1.0f / 60.0f, dt);
             explosion.EmitFlashFraction += dt * emissionRate;
             float fractionSpacing = 1.0f / explosion.EmitFlashFraction;
             float lerpFraction = fractionSpacing * 0.5f;

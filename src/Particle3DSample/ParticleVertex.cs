@@ -137,7 +137,7 @@ namespace Particle3DSample
 					gs_explosionFlashes[i].end = Color.FromNonPremultiplied(new Vector4(1.0f, 1.0f, 1.0f, dimVal));
 				}
 				gs_explosionFlashes[i].sizeStart = 0.5f + 0.5f * (float)ParticleSystem.gs_random.NextDouble();
-				gs_explosionFlashes[i].sizeEnd = 0.8f + 0.2f * (float)ParticleSystem.gs_random.NextDouble(); ;
+				gs_explosionFlashes[i].sizeEnd = 0.8f + 0.2f * (float)ParticleSystem.gs_random.NextDouble();
 				gs_explosionFlashes[i].rotation = (float)ParticleSystem.gs_random.NextDouble();
 				gs_explosionFlashes[i].spriteNumber = id;
 			}
