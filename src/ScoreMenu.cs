@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework.Net;
 namespace Asteroids
 {
     /// <summary>
-    /// End-of-match table: Deviljacks (Team.Domination) on the left, Hunters on the right, humans
+    /// End-of-match table: Deviljacks on the left, Hunters on the right, humans
     /// listed before bots.
     /// </summary>
     public class ScoreMenu
@@ -60,7 +60,7 @@ namespace Asteroids
                 // Each gamer's Tag must hold a Player, or the team check below throws.
                 Player player = gamer.Tag as Player;
 
-                if (player.team == Team.Domination)
+                if (player.team == Team.Deviljacks)
                 {
                     // Pads and then cuts to 12 characters so longer names cannot spill into the
                     // kills column; the Trim drops the padding again.
@@ -82,7 +82,7 @@ namespace Asteroids
             // names.
             foreach (Player aiPlayer in Game1.globalHelpers.aiPlayers)
             {
-                if (aiPlayer != null && aiPlayer.team == Team.Domination)
+                if (aiPlayer != null && aiPlayer.team == Team.Deviljacks)
                 {
                     spriteBatch.DrawString(Game1.globalHelpers.gameFontScoreBold, aiPlayer.playerName, new Vector2(430, 330 + y) * scale, Color.GhostWhite, 0, Vector2.Zero, 1, SpriteEffects.None, 0);
                     spriteBatch.DrawString(Game1.globalHelpers.gameFontScore, aiPlayer.kills.ToString(), new Vector2(650, 330 + y) * scale, Color.GhostWhite, 0, Vector2.Zero, 1, SpriteEffects.None, 0);

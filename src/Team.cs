@@ -14,7 +14,7 @@ namespace Asteroids
 
     public class Team
     {
-        public const int Domination = (int)TEAM.TEAM_ORANGE;
+        public const int Deviljacks = (int)TEAM.TEAM_ORANGE;
         public const int Hunters = (int)TEAM.TEAM_BLUE;
 
         public int teamKills;

@@ -31,7 +31,7 @@ namespace Asteroids.Tests
             Player[] ai = Helpers.aiPlayers;
             Assert.Equal(15, ai.Length);
             Assert.Equal(new[] { "Deviljack01", "Deviljack02", "Deviljack03", "Deviljack04", "Deviljack05", "Deviljack06", "Deviljack07" },
-                ai.Where(p => p.team == Team.Domination).Select(p => p.playerName));
+                ai.Where(p => p.team == Team.Deviljacks).Select(p => p.playerName));
             Assert.Equal(new[] { "Hunter00", "Hunter01", "Hunter02", "Hunter03", "Hunter04", "Hunter05", "Hunter06", "Hunter07" },
                 ai.Where(p => p.team == Team.Hunters).Select(p => p.playerName));
             Assert.All(ai, p => Assert.True(p.playerId > 256));
