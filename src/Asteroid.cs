@@ -21,8 +21,8 @@ namespace Asteroids
         public static  Vector4[]         gs_astSpecularColors;
         public static  Vector4           gs_astAmbientColor;
 
-        public static Asteroid [] gs_asteroidList = new Asteroid [200];
-        public static int []  gs_updateAsteroids = new int [200];
+        public static Asteroid [] gs_asteroidList = new Asteroid [GameConstants.NumAsteroids];
+        public static int []  gs_updateAsteroids = new int [GameConstants.NumAsteroids];
         public static int     gs_updateAsteroidsCount = 0;
 
         public static bool    gs_firstRoidSpawn = true;
@@ -380,7 +380,7 @@ namespace Asteroids
 
                 // Temporary 200-slot buffer. BuildWorldMatrixListSize replaces it every frame with
                 // an array sized to the real count.
-                instanceGroup[i] = new Matrix[200];
+                instanceGroup[i] = new Matrix[GameConstants.NumAsteroids];
 
                 gs_astEffects[i].Parameters["AmbientLight" ].SetValue(0.1f);
 
@@ -419,7 +419,7 @@ namespace Asteroids
 
             // The pool has a fixed size of 200, the same as gs_updateAsteroids and the
             // instanceGroup capacity. Slots are reused and never reallocated.
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; i < GameConstants.NumAsteroids; i++)
             {
                 gs_asteroidList [i] = new Asteroid();
             }
@@ -432,7 +432,7 @@ namespace Asteroids
         /// </summary>
         public static void ResetAstroids ()
         {
-            for (int i = 0; i < 1; i++)
+            for (int i = 0; i < GameConstants.NumComets; i++)
             {
                 if (!gs_asteroidList[i].isActive)
                 {
@@ -443,7 +443,7 @@ namespace Asteroids
                     gs_updateAsteroidsCount++;
                 }
             }
-            for (int i = 1; i < 200; i++)
+            for (int i = GameConstants.NumComets; i < GameConstants.NumAsteroids; i++)
             {
                 if (!gs_asteroidList[i].isActive)
                 {
@@ -651,27 +651,27 @@ namespace Asteroids
                     case 0:
                         // Each comet starts on one axis at distance 2000. Its heading is a 45°
                         // diagonal that points partly back toward the centre.
-                        boundSph.Center = Vector3.Left * 2000f;
+                        boundSph.Center = Vector3.Left * GameConstants.PlayfieldSizeRoid;
                         velocity = Vector3.Normalize(Vector3.Up  - Vector3.Left);
                     break;
                     case 1:
-                        boundSph.Center = Vector3.Right * 2000f;
+                        boundSph.Center = Vector3.Right * GameConstants.PlayfieldSizeRoid;
                         velocity = Vector3.Normalize(Vector3.Down - Vector3.Right);
                     break;
                     case 2:
-                        boundSph.Center = Vector3.Up * 2000f;
+                        boundSph.Center = Vector3.Up * GameConstants.PlayfieldSizeRoid;
                         velocity = Vector3.Normalize(Vector3.Forward  - Vector3.Up);
                     break;
                     case 3:
-                        boundSph.Center = Vector3.Down * 2000f;
+                        boundSph.Center = Vector3.Down * GameConstants.PlayfieldSizeRoid;
                         velocity = Vector3.Normalize(Vector3.Backward - Vector3.Down);
                     break;
                     case 4:
-                        boundSph.Center = Vector3.Backward * 2000f;
+                        boundSph.Center = Vector3.Backward * GameConstants.PlayfieldSizeRoid;
                         velocity = Vector3.Normalize(Vector3.Up - Vector3.Backward);
                     break;
                     case 5:
-                        boundSph.Center = Vector3.Forward * 2000f;
+                        boundSph.Center = Vector3.Forward * GameConstants.PlayfieldSizeRoid;
                         velocity = Vector3.Normalize(Vector3.Down  - Vector3.Forward);
                     break;
                 }
@@ -688,7 +688,7 @@ namespace Asteroids
                 }
                 else
                 {
-                    distance = 2000;
+                    distance = GameConstants.PlayfieldSizeRoid;
                 }
                 distance = distance * distance;
 

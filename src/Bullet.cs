@@ -5,18 +5,14 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Asteroids
 {
     /// <summary>
-    /// A fixed pool of 1280 bullets indexed by slot. The host fills slots in ring order, and
+    /// A fixed pool of GameConstants.NumBullets bullets indexed by slot. The host fills slots in ring order, and
     /// clients mirror them by index.
     /// </summary>
     public class Bullet
     {
         public static int lastBulletIndex = 0;
 
-        /// <summary>
-        /// The size 1280 is repeated in Initialize and in the wrap checks below; all of them must
-        /// change together.
-        /// </summary>
-        public static Bullet[] bulletList = new Bullet[1280];
+        public static Bullet[] bulletList = new Bullet[GameConstants.NumBullets];
 
         public static int iterator = 0;
 
@@ -57,7 +53,7 @@ namespace Asteroids
 
         public static void Initialize()
         {
-            for (int i = 0; i < 1280; i++)
+            for (int i = 0; i < GameConstants.NumBullets; i++)
             {
                 bulletList[i] = new Bullet();
             }
@@ -96,7 +92,7 @@ namespace Asteroids
                 // Speed is 800 times a random factor from 0.8 to 1.0, which gives 640 to 800.
                 bullet.velocity =
                      Vector3.Transform(Vector3.Forward, ship.Rotation) *
-                     (800 * (0.8f + 0.2f * (float)Particle3DSample.ParticleSystem.gs_random.NextDouble()));
+                     (GameConstants.BulletSpeedAdjustment * (0.8f + 0.2f * (float)Particle3DSample.ParticleSystem.gs_random.NextDouble()));
 
                 bullet.lastShipSpeed = ship.LastSpeed;
 
@@ -154,7 +150,7 @@ namespace Asteroids
 
                     bullet.velocity =
                             Vector3.Transform(Vector3.Forward, ship.Rotation) *
-                            (800 * (0.8f + 0.2f * (float)Particle3DSample.ParticleSystem.gs_random.NextDouble()));
+                            (GameConstants.BulletSpeedAdjustment * (0.8f + 0.2f * (float)Particle3DSample.ParticleSystem.gs_random.NextDouble()));
 
                     bullet.lastShipSpeed = ship.LastSpeed;
 
@@ -174,14 +170,14 @@ namespace Asteroids
 
                     // At the end of the ring the write position wraps and banked fire time is
                     // dropped, so no burst follows the wrap.
-                    if (lastBulletIndex == 1280)
+                    if (lastBulletIndex == GameConstants.NumBullets)
                     {
                         lastBulletIndex = 0;
                         ship.bulletTimeFraction = 0.0f;
                     }
                     iterator++;
                 }
-                if (lastBulletIndex == 1280)
+                if (lastBulletIndex == GameConstants.NumBullets)
                 {
                     ship.bulletTimeFraction = 0.0f;
                     lastBulletIndex = 0;
@@ -190,10 +186,10 @@ namespace Asteroids
                 if (startIndex != lastBulletIndex)
                 {
                     // If the write position wrapped, particles go on two ranges: from start to
-                    // 1279, then from 0 up to the new position.
+                    // the last slot, then from 0 up to the new position.
                     if (startIndex > lastBulletIndex)
                     {
-                        Particle3DSample.ParticleSystemManager.AddBulletParticles(player, startIndex, 1279);
+                        Particle3DSample.ParticleSystemManager.AddBulletParticles(player, startIndex, GameConstants.NumBullets - 1);
                         startIndex = 0;
                     }
 
@@ -286,7 +282,7 @@ namespace Asteroids
                 this.isActive = false;
                 // Each ship hit deals 2 damage, credited to the player who fired it; that lookup
                 // can return null if the shooter is gone.
-                other.Damage(2.0f,Game1.globalHelpers.FindPlayerByID(this.playerID));
+                other.Damage(GameConstants.BulletDamage,Game1.globalHelpers.FindPlayerByID(this.playerID));
                 if (psStartIndex >= 0)
                 {
                     Particle3DSample.ParticleSystemManager.FlushBulletParticles(psStartIndex,psEndIndex);

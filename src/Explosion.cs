@@ -78,7 +78,7 @@ namespace Asteroids
         static AudioListener explosionListener4 = new AudioListener();
         // audio stuff
 
-            static Explosion[] gs_explosionList = new Explosion[100];
+            static Explosion[] gs_explosionList = new Explosion[GameConstants.NumExplosions];
 
         public static void Initialize()
         {

@@ -128,7 +128,7 @@ namespace Asteroids
                     globalHelpers.networkSession.Dispose();
                     globalHelpers.networkSession = null;
                 }
-                globalHelpers.networkSession = NetworkSession.JoinInvited(1);
+                globalHelpers.networkSession = NetworkSession.JoinInvited(GameConstants.MaxLocalGamers);
             }
         }
 

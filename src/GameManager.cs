@@ -124,16 +124,16 @@ namespace Asteroids
                     // Create new session
                     if (Guide.IsTrialMode)
                     {
-                        Game1.globalHelpers.networkSession = NetworkSession.Create(NetworkSessionType.SystemLink, 1, 16);
+                        Game1.globalHelpers.networkSession = NetworkSession.Create(NetworkSessionType.SystemLink, GameConstants.MaxLocalGamers, GameConstants.MaxTotalGamers);
                     }
                     else
                     {
-                        Game1.globalHelpers.networkSession = NetworkSession.Create(NetworkSessionType.PlayerMatch, 1, 16);
+                        Game1.globalHelpers.networkSession = NetworkSession.Create(NetworkSessionType.PlayerMatch, GameConstants.MaxLocalGamers, GameConstants.MaxTotalGamers);
                     }
                 }
                 catch //There was a problem creating the network session
                 {
-                    Game1.globalHelpers.networkSession = NetworkSession.Create(NetworkSessionType.Local, 1, 16);
+                    Game1.globalHelpers.networkSession = NetworkSession.Create(NetworkSessionType.Local, GameConstants.MaxLocalGamers, GameConstants.MaxTotalGamers);
                 }
 
                 // This player
@@ -194,7 +194,7 @@ namespace Asteroids
             teamIterator = r.Next(0, 2);
 
             numTeams = 2;
-            maxTotalPlayers = 16;
+            maxTotalPlayers = GameConstants.MaxTotalGamers;
             // 999 is the sentinel used for "Unlimited" by numSpawns, maxGameTimeSetting and
             // maxKills, both in the cycling logic and in the labels.
             numSpawns = 999;
@@ -251,7 +251,7 @@ namespace Asteroids
             try
             {
                 // Search for sessions.
-                using (AvailableNetworkSessionCollection availableSessions = NetworkSession.Find(NetworkSessionType.PlayerMatch, 1, null))
+                using (AvailableNetworkSessionCollection availableSessions = NetworkSession.Find(NetworkSessionType.PlayerMatch, GameConstants.MaxLocalGamers, null))
                 {
                     // When no session is found, the method returns without joining, and the player
                     // stays at the menu.
@@ -658,7 +658,7 @@ namespace Asteroids
                         {
                             if (maxTotalPlayers < 3)
                             {
-                                maxTotalPlayers = 16;
+                                maxTotalPlayers = GameConstants.MaxTotalGamers;
                             }
                             else
                             {

@@ -90,7 +90,7 @@ namespace Asteroids
 
         // InGame light data
         public List<Ship> shipList = new List<Ship>();
-        public Player[] aiPlayers = new Player[16];
+        public Player[] aiPlayers = new Player[GameConstants.NumAI];
         public Vector3 m_worldLightSun;
         public Vector4 m_worldLightSunColor;
         public Vector3 m_worldLightCluster;

@@ -48,8 +48,8 @@ namespace Asteroids
 		/// </summary>
 		public static void Initialize()
 		{
-			missileList = new Missile[24];
-			for (int i = 0; i <24; i++ )
+			missileList = new Missile[GameConstants.NumMissiles];
+			for (int i = 0; i <GameConstants.NumMissiles; i++ )
 				missileList[i] = new Missile();
 		}
 
@@ -335,7 +335,7 @@ namespace Asteroids
 				{
 					isActive = false;
 					Player player = Game1.globalHelpers.FindPlayerByID(playerId);
-					other.Damage(10.0f, player);
+					other.Damage(GameConstants.MissileDamage, player);
 					Explosion.AddExplosion(position, Vector3.Zero, 0);
 				}
 			}

@@ -76,7 +76,7 @@ namespace Asteroids
             FindSpawnPoint();
         }
 
-        private float maxAISpeed = 145f;
+        private float maxAISpeed = GameConstants.MaxVelocity;
 
         // Creates the Finite State Machine
         public void MakeAI()
@@ -142,7 +142,7 @@ namespace Asteroids
         {
             // Picks an attack speed cap between 145 and about 108.75, that is 145 minus up to a
             // quarter of 145.
-            maxAISpeed = (float)(145 - (Game1.globalHelpers.random.NextDouble() * 145 / 4));
+            maxAISpeed = (float)(GameConstants.MaxVelocity - (Game1.globalHelpers.random.NextDouble() * GameConstants.MaxVelocity / 4));
         }
 
         public void EnterPatrol()
@@ -455,7 +455,7 @@ namespace Asteroids
 
             // This clamp overrides the +4 per tick from chase, patrol and evade, keeping speed
             // within 0..145.
-            ship.Speed = MathHelper.Clamp(ship.Speed, 0, 145f);
+            ship.Speed = MathHelper.Clamp(ship.Speed, 0, GameConstants.MaxVelocity);
             
         }
 
@@ -467,7 +467,7 @@ namespace Asteroids
             {
                 if (gamer != this && gamer.ship.isActive)
                 {
-                    if ((ship.Position - gamer.ship.Position).LengthSquared() < 20000f)
+                    if ((ship.Position - gamer.ship.Position).LengthSquared() < GameConstants.AISafeDistance)
                     {
                         return true;
                     }
@@ -478,7 +478,7 @@ namespace Asteroids
                 Player p = (gamer.Tag as Player);
                 if (p.ship.isActive)
                 {
-                    if ((ship.Position - p.ship.Position).LengthSquared() < 20000f)
+                    if ((ship.Position - p.ship.Position).LengthSquared() < GameConstants.AISafeDistance)
                     {
 
                         return true;

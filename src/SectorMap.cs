@@ -31,9 +31,9 @@ namespace Asteroids
         public SectorIndex[] bulletIndex;
         public SectorIndex[] missileIndex;
         public CheckNine[] NineCheck = new CheckNine[9];
-        public Asteroid[] RoidSectorSort = new Asteroid[200];
-        public Bullet[] BulletSectorSort = new Bullet[1280];
-        public Missile[] MissileSectorSort = new Missile[24];
+        public Asteroid[] RoidSectorSort = new Asteroid[GameConstants.NumAsteroids];
+        public Bullet[] BulletSectorSort = new Bullet[GameConstants.NumBullets];
+        public Missile[] MissileSectorSort = new Missile[GameConstants.NumMissiles];
         public Ship[] ShipSectorSort;
         public bool isInitialized;
 
@@ -69,17 +69,17 @@ namespace Asteroids
             }
             // Copies references to fixed pools of 200, 1280 and 24 objects, so each pool must
             // already hold at least that many entries.
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; i < GameConstants.NumAsteroids; i++)
             {
                 RoidSectorSort[i] = Asteroid.gs_asteroidList[i];
             }
 
-            for (int i = 0; i < 1280; i++)
+            for (int i = 0; i < GameConstants.NumBullets; i++)
             {
                 BulletSectorSort[i] = Bullet.bulletList[i];
             }
 
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < GameConstants.NumMissiles; i++)
             {
                 MissileSectorSort[i] = Missile.missileList[i];
             }
@@ -216,7 +216,7 @@ namespace Asteroids
             Array.Sort(BulletSectorSort, Bullet.SectorSort);
 
             // If all 1280 bullets are active, sourceLength stays at the full array length.
-            for(int i = 0; i < 1280; i++)
+            for(int i = 0; i < GameConstants.NumBullets; i++)
             {
                 if(BulletSectorSort[i].isActive == false)
                 {
@@ -254,7 +254,7 @@ namespace Asteroids
             // ones.
             Array.Sort(MissileSectorSort, Missile.SectorSort);
 
-            for (int i = 0; i < 24; i++)                                    // stop at the first inactive missile in the sorted array
+            for (int i = 0; i < GameConstants.NumMissiles; i++)                                    // stop at the first inactive missile in the sorted array
             {
                 if (MissileSectorSort[i].isActive == false)
                 {

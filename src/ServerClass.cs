@@ -83,7 +83,7 @@ namespace Asteroids
                 {
                     // index is the sector number i*100 + j*10 + k; the index++ at the end of the k
                     // loop advances it. For example, i=2, j=3, k=4 is sector 234.
-                    int index = i * 100 + j * 10;
+                    int index = i * STACK + j * ROW;
                     for (int k = 0; k < 10; k++)
                     {
                         int roid_Start = m_sectorMap.roidIndex[index].Start;

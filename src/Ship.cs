@@ -289,7 +289,7 @@ namespace Asteroids
 		/// </summary>
 		private void UpdateShipMovement(GameTime gameTime)
 		{
-			this.Speed = MathHelper.Clamp(this.Speed, 0, 145);
+			this.Speed = MathHelper.Clamp(this.Speed, 0, GameConstants.MaxVelocity);
 			Vector3 shipDirection = Vector3.Transform(Vector3.Forward, this.Rotation);
 			float elapsedTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
 			LastPosition = Position;
@@ -551,8 +551,8 @@ namespace Asteroids
 			// Both ships take 20 damage and each is credited as the other's killer.
 			if (this.Bounds.Intersects(other.Bounds))
 			{
-				this.Damage(20, other.player);
-				other.Damage(20, player);
+				this.Damage(GameConstants.ShipCollideDamage, other.player);
+				other.Damage(GameConstants.ShipCollideDamage, player);
 			}
 			else if (this.player.isAI)
 			{
