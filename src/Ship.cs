@@ -334,7 +334,7 @@ namespace Asteroids
 			float totalSeconds = (float)gameTime.ElapsedGameTime.TotalSeconds;
 			// The engine counts as thrusting when speed did not drop and the ship was already
 			// moving. A ship accelerating from a standstill emits no trail on that first frame.
-			bool thrusting = (this.Speed >= this.LastSpeed) && !((this.LastSpeed == 0f));
+			bool thrusting = (this.Speed >= this.LastSpeed) && (this.LastSpeed != 0f);
 			if (thrusting)
 			{
 				ParticleSystemManager.EmitEngineTrail(this, LastPosition, totalSeconds);
