@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Asteroids
 {
     /// <summary>
-    /// A fixed pool of GameConstants.NumBullets bullets indexed by slot. The host fills slots in ring order, and
-    /// clients mirror them by index.
+    /// A fixed pool of GameConstants.NumBullets bullets indexed by slot. The host fills slots in
+    /// ring order, and clients mirror them by index.
     /// </summary>
     public class Bullet
     {
